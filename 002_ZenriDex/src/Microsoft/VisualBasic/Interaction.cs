@@ -1,0 +1,12 @@
+namespace Microsoft.VisualBasic
+{
+    /// <summary>
+    /// Has no members beyond an empty constructor.
+    /// </summary>
+    internal class Interaction
+    {
+        public Interaction()
+        {
+        }
+    }
+}
