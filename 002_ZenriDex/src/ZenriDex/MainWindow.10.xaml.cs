@@ -36,12 +36,12 @@ namespace ZenriDex
                 // validation or confirmation.
                 if (listings.Count == 0)
                 {
-                    ShowToast("ℹ️", skipMsg, "#1E40AF", "#EFF6FF", "#DBEAFE", stayOpen: true);
+                    ShowToast("ℹ️", skipMsg, "#1E40AF", "#EFF6FF", "#DBEAFE", autoDismiss: false);
                     lblStatus.Text = "Nothing to submit.";
                     return;
                 }
                 ShowToast("ℹ️", skipMsg + $" Submitting the remaining {listings.Count}.",
-                    "#1E40AF", "#EFF6FF", "#DBEAFE", stayOpen: true);
+                    "#1E40AF", "#EFF6FF", "#DBEAFE", autoDismiss: false);
             }
 
             // 2. Validate
@@ -126,7 +126,7 @@ namespace ZenriDex
                 string progress = listings.Count == 1
                     ? (revising ? "Revising eBay listing..." : "Submitting to eBay...")
                     : $"{(revising ? "Revising" : "Submitting")} {i + 1} of {listings.Count}...";
-                ShowToast("🚀", progress, "#1E40AF", "#EFF6FF", "#DBEAFE", stayOpen: false);
+                ShowToast("🚀", progress, "#1E40AF", "#EFF6FF", "#DBEAFE", autoDismiss: true);
                 lblStatus.Text = progress;
 
                 try
@@ -204,7 +204,7 @@ namespace ZenriDex
                     ? (isRevise ? $"✓ eBay listing updated — Item ID: {listings[0].EbayItemId}"
                                 : $"✓ Listed on eBay — Item ID: {listings[0].EbayItemId}")
                     : $"✓ {okCount} listing(s) submitted to eBay successfully";
-                ShowToast("✅", done, "#166534", "#F0FDF4", "#DCFCE7", stayOpen: true);
+                ShowToast("✅", done, "#166534", "#F0FDF4", "#DCFCE7", autoDismiss: false);
                 lblStatus.Text = done;
             }
             else if (okCount == 0)

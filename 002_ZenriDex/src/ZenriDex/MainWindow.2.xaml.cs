@@ -586,7 +586,7 @@ namespace ZenriDex
                     await _listingRepo!.SetSyncedAsync(new[] { _currentlyEditing.ListingId }, true);
                     var title = _currentlyEditing.Title;
                     ShowToast("✅", $"Revised on eBay: {title}",
-                        "#166534", "#F0FDF4", "#DCFCE7", autoClose: true);
+                        "#166534", "#F0FDF4", "#DCFCE7", autoDismiss: true);
                     lblStatus.Text = string.Empty;
                 }
                 else
@@ -594,7 +594,7 @@ namespace ZenriDex
                     // A false result leaves the listing unsynced. The toast stays open so the
                     // warning is not missed.
                     ShowToast("⚠️", "Revise may not have completed — please check your eBay listing.",
-                        "#92400E", "#FFFBEB", "#FEF3C7", autoClose: false);
+                        "#92400E", "#FFFBEB", "#FEF3C7", autoDismiss: false);
                     lblStatus.Text = string.Empty;
                 }
             }

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using QRCoder;
 using Calrator.Helpers;
 using Calrator.Models;
-using Calrator.Repositories;
 using Calrator.Services;
 using ZenriDex;
 using System.Windows.Documents;
@@ -215,7 +214,7 @@ namespace ZenriDex
                 // Partial success leaves the toast visible (autoHide off) and lists at most 10
                 // errors in the dialog.
                 ShowToast("⚠️", $"Synced {synced}, failed {failed}. See details.",
-                    "#92400E", "#FFFBEB", "#FEF3C7", autoHide: false);
+                    "#92400E", "#FFFBEB", "#FEF3C7", autoDismiss: false);
                 MessageBox.Show(
                     "Sync completed with errors:\n\n"
                     + string.Join("\n", errors.Take(10))

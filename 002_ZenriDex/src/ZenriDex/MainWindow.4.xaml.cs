@@ -624,7 +624,7 @@ namespace ZenriDex
                     // Specifics without a saved value start out empty.
                     var currentValue = existing.TryGetValue(spec.Name, out var v) ? v : "";
                     // Every other row, with a zero-based odd index, is shaded.
-                    var row = BuildSpecificRow(spec, currentValue, alternateRow: rowIndex % 2 == 1);
+                    var row = BuildSpecificRow(spec, currentValue, alternate: rowIndex % 2 == 1);
                     host.Children.Add(row);
                     rowIndex++;
                 }

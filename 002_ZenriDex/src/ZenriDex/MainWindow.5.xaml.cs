@@ -2,7 +2,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Calrator;
 using Calrator.Data;
-using Calrator.Engine;
 using Calrator.Models;
 using Calrator.Services;
 using ZenriDex.Controls;
@@ -543,7 +542,7 @@ namespace ZenriDex
                 ? "Delete the selected listing?"
                 : $"Delete {selected.Count} selected listings?";
 
-            if (!ConfirmDialog.Show(msg, "Delete", "Delete", "Cancel", destructive: true, owner: this))
+            if (!ConfirmDialog.Show(msg, "Delete", "Delete", "Cancel", danger: true, owner: this))
                 return;
 
             try

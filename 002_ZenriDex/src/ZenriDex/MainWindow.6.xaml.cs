@@ -396,8 +396,7 @@ namespace ZenriDex
                 if (string.IsNullOrEmpty(listing.Pictures[index].LocalPath)
                     && string.IsNullOrEmpty(listing.Pictures[index].EbayUrl)) return;
 
-                // Mark for SQL deletion — do not call DeletePicturesAsync directly
-                // so the physical rows stay intact until the next commit/sync cycle
+                // Mark for SQL deletion; SavePicturesAsync leaves flagged pictures out
                 listing.Pictures[index].DeletedFlag = true;
                 _photoCache.Set(listing.ListingId, listing.Pictures);
                 listing.IsDirty = true;
@@ -416,8 +415,7 @@ namespace ZenriDex
                 var active = listing.Pictures.Where(p => !p.DeletedFlag).ToList();
                 if (!active.Any()) return;
 
-                // Mark every active picture for SQL deletion — rows stay physically
-                // present until the next commit/sync cycle runs
+                // Mark every active picture for SQL deletion; the save below leaves them out
                 foreach (var pic in active)
                     pic.DeletedFlag = true;
 

@@ -3,10 +3,8 @@ using global::Calrator;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using QRCoder;
-using Calrator.Admin;
 using Calrator.Data;
 using Calrator.Helpers;
-using Calrator.Han;
 using Calrator.Models;
 using Calrator.Services;
 using ZenriDex;
@@ -276,7 +274,7 @@ namespace ZenriDex
                         LoadPoliciesAsync(),
                         LoadCategoriesFromDbAsync()
                     );
-                    LoadItemLocationDropdown(suppress: false);
+                    LoadItemLocationDropdown(forceRefresh: true);
                     await InitializeDataAsync();
 
                     lblStatus.Text = "✓ New eBay account connected";
@@ -327,7 +325,7 @@ namespace ZenriDex
                         LoadPoliciesAsync(),
                         LoadCategoriesFromDbAsync()
                     );
-                    LoadItemLocationDropdown(suppress: false);
+                    LoadItemLocationDropdown(forceRefresh: true);
                     await InitializeDataAsync();
                 }
                 else

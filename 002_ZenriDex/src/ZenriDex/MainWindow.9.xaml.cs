@@ -9,7 +9,6 @@ using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
 using Calrator.Helpers;
 using Calrator.Models;
-using Calrator.Repositories;
 using Calrator.Services;
 using ZenriDex.Controls;
 

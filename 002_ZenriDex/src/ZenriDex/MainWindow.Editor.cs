@@ -242,7 +242,7 @@ namespace ZenriDex
                 // Only the first failure reason is surfaced, since exactly one listing is
                 // submitted here.
                 if (result.FailCount > 0)
-                    throw new Exception(result.Failed[0].Reason);
+                    throw new Exception(result.Failed[0].Error);
 
                 // The submit service may assign or change the item and offer IDs on the database
                 // copy; copying them back keeps the in-memory row in step with what was stored.

@@ -167,7 +167,7 @@ namespace ZenriDex
                 {
                     try
                     {
-                        var table = System.Data.Sql.SqlDataSourceEnumerator.Instance.GetDataSources();
+                        var table = Microsoft.Data.Sql.SqlDataSourceEnumerator.Instance.GetDataSources();
                         foreach (System.Data.DataRow row in table.Rows)
                         {
                             string server = Convert.ToString(row["ServerName"])?.Trim() ?? "";

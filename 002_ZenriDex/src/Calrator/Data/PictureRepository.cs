@@ -51,7 +51,8 @@ namespace Calrator.Data
                     "DELETE FROM Pictures WHERE ListingID = @listingId",
                     new { listingId }, transaction: tx);
 
-                // Insert new pictures with sort order
+                // Insert new pictures with sort order; pictures flagged as deleted are left out
+                pictures = pictures.Where(p => !p.DeletedFlag).ToList();
                 for (int i = 0; i < pictures.Count; i++)
                 {
                     var pic       = pictures[i];

@@ -17,6 +17,10 @@ namespace Calrator.Models
         public string?  EbayUrl    { get; set; }
         public int      SortOrder  { get; set; }
         public DateTime DateAdded  { get; set; }
+        /// <summary>
+        /// Set by "Remove Photo"; SavePicturesAsync leaves flagged pictures out, which deletes their rows.
+        /// </summary>
+        public bool     DeletedFlag { get; set; }
 
         // Convenience: returns best available source for rendering
         public string? EffectivePath => !string.IsNullOrEmpty(EbayUrl) ? EbayUrl : LocalPath;

@@ -274,9 +274,9 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             request.Headers.Add("X-EBAY-API-COMPATIBILITY-LEVEL", "1119");
             request.Headers.Add("X-EBAY-API-CALL-NAME",           "UploadSiteHostedPictures");
             request.Headers.Add("X-EBAY-API-SITEID",              "0");
-            request.Headers.Add("X-EBAY-API-APP-NAME",            "YOUR_EBAY_APP_ID");
-            request.Headers.Add("X-EBAY-API-DEV-NAME",            "YOUR_EBAY_DEV_ID");
-            request.Headers.Add("X-EBAY-API-CERT-NAME",           "YOUR_EBAY_CERT_ID");
+            request.Headers.Add("X-EBAY-API-APP-NAME",            EbayConstants.AppID);
+            request.Headers.Add("X-EBAY-API-DEV-NAME",            EbayConstants.DevID);
+            request.Headers.Add("X-EBAY-API-CERT-NAME",           EbayConstants.CertId);
 
             var response   = await _http.SendAsync(request);
             string content = await response.Content.ReadAsStringAsync();
@@ -1019,8 +1019,8 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         private async Task<string> GetDeveloperAnalyticsAppTokenAsync()
         {
             // Use your eBay Production App ID and Secret (Production keys)
-            string clientId = "YOUR_EBAY_APP_ID";
-            string clientSecret = "YOUR_EBAY_CERT_ID"; // Your production cert
+            string clientId = EbayConstants.AppID;
+            string clientSecret = EbayConstants.CertId; // Your production cert
 
             string credsB64 = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{clientId}:{clientSecret}"));
             using var request = new HttpRequestMessage(HttpMethod.Post, "https://api.ebay.com/identity/v1/oauth2/token");
@@ -1361,9 +1361,9 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             request.Headers.Add("X-EBAY-API-COMPATIBILITY-LEVEL", "1119");
             request.Headers.Add("X-EBAY-API-CALL-NAME",           callName);
             request.Headers.Add("X-EBAY-API-SITEID",              "0");
-            request.Headers.Add("X-EBAY-API-APP-NAME",            "YOUR_EBAY_APP_ID");
-            request.Headers.Add("X-EBAY-API-DEV-NAME",            "YOUR_EBAY_DEV_ID");
-            request.Headers.Add("X-EBAY-API-CERT-NAME",           "YOUR_EBAY_CERT_ID");
+            request.Headers.Add("X-EBAY-API-APP-NAME",            EbayConstants.AppID);
+            request.Headers.Add("X-EBAY-API-DEV-NAME",            EbayConstants.DevID);
+            request.Headers.Add("X-EBAY-API-CERT-NAME",           EbayConstants.CertId);
 
             var  response = await _http.SendAsync(request);
             var  content  = await response.Content.ReadAsStringAsync();

@@ -273,7 +273,7 @@ namespace Calrator.Services
                 await _leaseService.RefreshLockAsync(_ctx, MachineName, "OrderSalesSync", TimeSpan.FromMinutes(20)).ConfigureAwait(false);
 
                 int ordersUpserted = await _orderRepository
-                    .UpsertOrderBatchAsync(orders, batchSize: 50, ct: ct)
+                    .UpsertOrderBatchAsync(orders, chunkSize: 50, ct: ct)
                     .ConfigureAwait(false);
 
                 // The cutoff was taken before the fetch, not after the upsert. Orders created

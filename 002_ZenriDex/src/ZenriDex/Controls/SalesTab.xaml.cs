@@ -245,7 +245,7 @@ namespace ZenriDex.Controls
                 SetMainStatus("Loading orders…");
                 // At most 5000 line items are loaded. Counts, stats and search only cover this
                 // loaded set.
-                var orders = await _repo.GetOrdersAsync(limit: 5000);
+                var orders = await _repo.GetOrdersAsync(take: 5000);
                 LoadOrders(orders);
                 UpdateFolderCounts();
 
@@ -860,7 +860,7 @@ namespace ZenriDex.Controls
                     ? syncCutoff.AddHours(-24)
                     : lastSync.AddMinutes(-recentOverlapMinutes);
 
-                var orders = await fulfillmentService.GetOrdersAsync(sinceFrom, includeNonPaid: true);
+                var orders = await fulfillmentService.GetOrdersAsync(sinceFrom);
 
                 var synced = await _repo.UpsertOrderBatchAsync(orders);
 

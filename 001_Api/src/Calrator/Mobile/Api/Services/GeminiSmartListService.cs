@@ -16,7 +16,7 @@ public sealed class GeminiSmartListService
     {
         _http = http;
         _config = config;
-        _http.BaseAddress = new Uri("https://generativelanguage.googleapis.com");
+        _http.BaseAddress = new Uri(_config["Gemini:BaseUrl"] ?? "https://generativelanguage.googleapis.com");
         _http.Timeout = TimeSpan.FromSeconds(40);
     }
 
