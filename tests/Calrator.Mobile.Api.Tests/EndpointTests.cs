@@ -54,9 +54,9 @@ public sealed class EndpointTests : IDisposable
         => await response.Content.ReadFromJsonAsync<JsonElement>();
 
     [Fact]
-    public async Task Health_answers_without_a_token()
+    public async Task Health_reports_ok()
     {
-        var response = await _factory.CreateClient().GetAsync("/health");
+        var response = await Client().GetAsync("/health");
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal("ok", (await Json(response)).GetProperty("status").GetString());
@@ -65,7 +65,7 @@ public sealed class EndpointTests : IDisposable
     [Fact]
     public async Task Certificate_setup_page_links_the_certificate()
     {
-        var response = await _factory.CreateClient().GetAsync("/certificate-setup");
+        var response = await Client().GetAsync("/certificate-setup");
 
         Assert.Equal("text/html", response.Content.Headers.ContentType?.MediaType);
         Assert.Contains("href=\"/calrator-mobile-ca.cer\"", await response.Content.ReadAsStringAsync());

@@ -75,6 +75,11 @@ namespace ZenriDex.Tests
             var port = new Uri(session.Url).Port;
             using (var client = CreateClient())
             {
+                // The QR's address, as the phone opens it, with only the host swapped for 127.0.0.1.
+                var page = await client.GetAsync("https://127.0.0.1:" + port + new Uri(session.Url).PathAndQuery);
+                Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+                Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
+
                 var denied = await client.GetAsync("https://127.0.0.1:" + port + "/api/pairing/status");
                 Assert.Equal(HttpStatusCode.Unauthorized, denied.StatusCode);
 

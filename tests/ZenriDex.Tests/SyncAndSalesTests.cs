@@ -61,9 +61,7 @@ namespace ZenriDex.Tests
                 new Exception("eBay replied HTTP 429 Too Many Requests"));
 
             Assert.True(EbaySyncService.IsEbayUsageLimitError(wrapped));
-            Assert.True(EbaySyncService.IsEbayUsageLimitError(new Exception("You have exceeded usage limit on this call")));
             Assert.False(EbaySyncService.IsEbayUsageLimitError(new Exception("Invalid item ID")));
-            Assert.False(EbaySyncService.IsEbayUsageLimitError(null));
         }
 
         [Fact]

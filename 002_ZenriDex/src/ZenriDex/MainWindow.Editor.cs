@@ -558,7 +558,8 @@ namespace ZenriDex
                 await descEditor.CoreWebView2.ExecuteScriptAsync("startTitleDictation()");
         }
 
-        // ── Messages from JS ───────────────────────────────────
+        // ── Messages from JS: not wired; the handler InitializeDescEditorAsync attaches (it also
+        // applies _pendingDescHtml on 'ready', and a dictated title replaces the title) is the one in use.
         private async void DescEditor_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             string message = e.TryGetWebMessageAsString();
@@ -582,8 +583,6 @@ namespace ZenriDex
             else if (message.StartsWith("titleText:"))
             {
                 string spokenText = message.Substring("titleText:".Length);
-                // Dictated text is appended after the existing title, and the caret moves to the
-                // end so typing continues there.
                 txtTitle.Text += spokenText;
                 txtTitle.Focus();
                 txtTitle.CaretIndex = txtTitle.Text.Length;

@@ -74,6 +74,7 @@ namespace ZenriDex.Controls
             lstFields.ItemsSource = _fields;
             foreach (var f in BuiltInFields)
                 _fields.Add(new QuickListFieldOrderItem(new QuickListFieldDefinition(f.Token, f.Name, true, true)));
+            RebuildColumns();
         }
 
         public void Initialize(EbayAccountContext accountContext, string connectionString, List<EbayUserAccount> accounts)
@@ -88,7 +89,6 @@ namespace ZenriDex.Controls
             _suppressAccountChange = false;
 
             LoadTemplates();
-            RebuildColumns();
             _ = LoadAccountDataAsync();
         }
 
@@ -117,20 +117,20 @@ namespace ZenriDex.Controls
                 cmbLocation.ItemsSource = await new ItemLocationRepository(_connectionString).GetAllAsync(_accountContext.UserId, _accountContext.AccountId);
                 cmbStoreCategory.ItemsSource = await new ListingRepository(_connectionString, _accountContext.UserId, _accountContext.AccountId)
                     .GetStoreCategoriesAsync(_accountContext.UserId);
+
+                var lines = File.Exists(DefaultsFile) ? File.ReadAllLines(DefaultsFile) : new string[0];
+                string Line(int i) => lines.Length > i ? lines[i] : "";
+                cmbShipping.SelectedItem = (cmbShipping.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(0));
+                cmbPayment.SelectedItem = (cmbPayment.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(1));
+                cmbReturn.SelectedItem = (cmbReturn.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(2));
+                cmbStoreCategory.SelectedItem = (cmbStoreCategory.ItemsSource as List<StoreCategory>)?.FirstOrDefault(c => c.CategoryID.ToString() == Line(3));
+                SetDefaultsCategory(Line(4), Line(5));
+                cmbLocation.SelectedItem = (cmbLocation.ItemsSource as List<ItemLocation>)?.FirstOrDefault(l => l.LocationID.ToString() == Line(6));
             }
             catch (Exception ex)
             {
                 lblStatus.Text = "Could not load account defaults: " + ex.Message;
             }
-
-            var lines = File.Exists(DefaultsFile) ? File.ReadAllLines(DefaultsFile) : new string[0];
-            string Line(int i) => lines.Length > i ? lines[i] : "";
-            cmbShipping.SelectedItem = (cmbShipping.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(0));
-            cmbPayment.SelectedItem = (cmbPayment.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(1));
-            cmbReturn.SelectedItem = (cmbReturn.ItemsSource as List<Policy>)?.FirstOrDefault(p => p.Id.ToString() == Line(2));
-            cmbStoreCategory.SelectedItem = (cmbStoreCategory.ItemsSource as List<StoreCategory>)?.FirstOrDefault(c => c.CategoryID.ToString() == Line(3));
-            SetDefaultsCategory(Line(4), Line(5));
-            cmbLocation.SelectedItem = (cmbLocation.ItemsSource as List<ItemLocation>)?.FirstOrDefault(l => l.LocationID.ToString() == Line(6));
         }
 
         // ── Templates ───────────────────────────────────────────────────────
@@ -139,7 +139,7 @@ namespace ZenriDex.Controls
         {
             try
             {
-                if (File.Exists(TemplatesFile))
+                if (_accountContext != null && File.Exists(TemplatesFile))
                     _templates = JsonConvert.DeserializeObject<List<QuickListTemplateDefinition>>(File.ReadAllText(TemplatesFile)) ?? _templates;
             }
             catch (Exception ex)
@@ -191,7 +191,7 @@ namespace ZenriDex.Controls
         private void OnSaveTemplate(object sender, RoutedEventArgs e)
         {
             string name = (cmbTemplate.Text ?? "").Trim();
-            if (name.Length == 0) return;
+            if (name.Length == 0 || _accountContext == null) return;
             var template = _templates.FirstOrDefault(t => t.Name == name);
             if (template == null)
             {
