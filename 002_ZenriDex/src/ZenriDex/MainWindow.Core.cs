@@ -378,6 +378,9 @@ namespace ZenriDex
 
         private async Task OnSubmitNowAsync(List<ListingRow> listings)
         {
+            // ValidateListing reads the rows, so the open listing first takes what the editor shows.
+            if (_currentlyEditing != null && listings.Contains(_currentlyEditing))
+                await PushEditorToModel(_currentlyEditing);
             await SubmitSelectedListings(listings);
         }
 
