@@ -879,6 +879,8 @@ namespace ZenriDex
 
         private void ShowItemLocationSavedMessage(string message)
         {
+            // Shown after every create, update and delete: the editor's location dropdown reloads on its next open.
+            (Window.GetWindow(this) as MainWindow)?.InvalidateLocationDropdown();
             lblItemLocationSaved.Text = message;
             lblItemLocationSaved.Visibility = Visibility.Visible;
             var timer = new System.Windows.Threading.DispatcherTimer
