@@ -51,8 +51,9 @@ namespace Calrator.Data
                     "DELETE FROM Pictures WHERE ListingID = @listingId",
                     new { listingId }, transaction: tx);
 
-                // Insert new pictures with sort order; pictures flagged as deleted are left out
-                pictures = pictures.Where(p => !p.DeletedFlag).ToList();
+                // Insert new pictures with sort order; pictures flagged as deleted are dropped from
+                // the caller's list too, so the editor, the photo cache and duplicates no longer see them
+                pictures.RemoveAll(p => p.DeletedFlag);
                 for (int i = 0; i < pictures.Count; i++)
                 {
                     var pic       = pictures[i];
