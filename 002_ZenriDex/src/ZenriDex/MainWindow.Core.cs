@@ -72,11 +72,11 @@ namespace ZenriDex
 
         private async void OnMainWindowLoaded(object sender, RoutedEventArgs e)
         {
-            // The account comes first: repositories, policies, categories and locations are all
-            // scoped to it.
+            // The account comes first: policies, categories and locations are all scoped to it, and
+            // LoadAccountDropdownAsync (or the connect prompt's AddNewAccountAsync) rebuilds the
+            // repositories for it.
             await LoadAccountDropdownAsync();
             await CheckEbayConnectionAsync();
-            RebuildRepositories();
 
             // App.OnStartup starts schedulers only for connected accounts; the same rule applies here.
             if ((cmbAccount.SelectedItem as EbayUserAccount)?.IsConnected == true)
