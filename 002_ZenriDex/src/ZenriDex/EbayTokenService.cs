@@ -65,10 +65,14 @@ namespace ZenriDex
         private async Task<TokenRow> LoadTokenRowAsync()
         {
             using var conn = new SqlConnection(_connectionString);
-            var row = await conn.QuerySingleOrDefaultAsync<TokenRow>(@"
-                SELECT AccessToken, RefreshToken, TokenExpiry, Scope
+            // The context's own account when it exists; otherwise (category data is the same for
+            // every account of a user) the user's first connected account.
+            var row = await conn.QueryFirstOrDefaultAsync<TokenRow>(@"
+                SELECT TOP (1) AccountID AS AccountId, AccessToken, RefreshToken, TokenExpiry, Scope
                 FROM   dbo.EbayAccounts
-                WHERE  UserID = @UserId AND AccountID = @AccountId AND IsActive = 1",
+                WHERE  UserID = @UserId AND IsActive = 1
+                  AND  (AccountID = @AccountId OR RefreshToken IS NOT NULL)
+                ORDER  BY CASE WHEN AccountID = @AccountId THEN 0 ELSE 1 END, AccountID",
                 new { _ctx.UserId, _ctx.AccountId });
             if (row == null)
                 throw new InvalidOperationException($"No connected eBay account {_ctx}. Connect the account in Settings.");
@@ -98,7 +102,7 @@ namespace ZenriDex
                 UPDATE dbo.EbayAccounts
                 SET    AccessToken = @accessToken, TokenExpiry = @expiry
                 WHERE  UserID = @UserId AND AccountID = @AccountId",
-                new { accessToken, expiry, _ctx.UserId, _ctx.AccountId });
+                new { accessToken, expiry, _ctx.UserId, row.AccountId });
             return accessToken;
         }
 
@@ -214,6 +218,7 @@ namespace ZenriDex
 
         private class TokenRow
         {
+            public int       AccountId    { get; set; }
             public string    AccessToken  { get; set; }
             public string    RefreshToken { get; set; }
             public DateTime? TokenExpiry  { get; set; }

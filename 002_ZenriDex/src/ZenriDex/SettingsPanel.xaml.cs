@@ -1470,7 +1470,7 @@ namespace ZenriDex
                 using var conn = new System.Data.SqlClient.SqlConnection(_connectionString);
                 await conn.OpenAsync();
                 using var cmd = new System.Data.SqlClient.SqlCommand(
-                    "SELECT COUNT(*) FROM Listings WHERE " + column +
+                    "SELECT COUNT(*) FROM dbo.Listing WHERE " + column +
                     " = @policyId AND UserID = @userId AND AccountID = @accountId AND Status = 'Active'", conn);
                 cmd.Parameters.AddWithValue("@policyId", policyId);
                 cmd.Parameters.AddWithValue("@userId", _selectedAccount.UserId);

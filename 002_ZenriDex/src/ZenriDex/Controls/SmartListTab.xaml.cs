@@ -407,6 +407,12 @@ namespace ZenriDex.Controls
                 categoryName = categories.FirstOrDefault(c => c.CategoryId == categoryId)?.CategoryName;
             }
 
+            // Gemini's condition suggestion becomes the category's condition of that name, if any.
+            long? parsedCategoryId = long.TryParse(categoryId, out long parsedId) ? parsedId : null;
+            var condition = parsedCategoryId == null || string.IsNullOrWhiteSpace(result.ConditionSuggestion) ? null
+                : (await new CategoryFeaturesService(_connectionString, _accountContext).GetConditionsAsync(parsedCategoryId.Value))
+                    .FirstOrDefault(c => string.Equals(c.ConditionName, result.ConditionSuggestion.Trim(), StringComparison.OrdinalIgnoreCase));
+
             var specifics = (result.ItemSpecifics ?? new List<SmartListAiSpecific>())
                 .Where(s => !string.IsNullOrWhiteSpace(s?.Name) && !string.IsNullOrWhiteSpace(s.Value))
                 .GroupBy(s => s.Name.Trim())
@@ -423,8 +429,10 @@ namespace ZenriDex.Controls
                 Description          = QuickListListing.DescriptionToHtml(result.Description),
                 Price                = QuickListListing.ParsePrice(row.Price),
                 Sku                  = (row.LabelLetters + " " + row.LabelNumber).Trim(),
+                ConditionId          = condition?.ConditionId,
+                ConditionName        = condition?.ConditionName,
                 ConditionDescription = result.ConditionNotes,
-                CategoryId           = long.TryParse(categoryId, out long parsedId) ? parsedId : (long?)null,
+                CategoryId           = parsedCategoryId,
                 CategoryName         = categoryName,
                 EbayCategoryId       = categoryId,
                 EbayCategoryName     = categoryName,
