@@ -284,9 +284,10 @@ namespace ZenriDex
 
         /// <summary>
         /// Drains ImportCheckpoint rows with NeedsDesc=1 in batches of DESC_BATCH_SIZE, oldest
-        /// first. Failed items keep NeedsDesc=1 and are picked again in the next batch.
+        /// first. Failed items keep NeedsDesc=1 and are picked again in the next batch. Returns the
+        /// number of descriptions fetched.
         /// </summary>
-        private async Task RunPass2Async(CancellationToken ct = default)
+        public async Task<int> RunPass2Async(CancellationToken ct = default)
         {
             int processed = 0;
             // Counted once at the start. It is used only as the progress total.
@@ -351,6 +352,7 @@ namespace ZenriDex
             }
 
             OnProgress?.Invoke(processed, pendingTotal, $"Pass 2 complete — {processed:N0} descriptions fetched");
+            return processed;
         }
 
         // ==============================================================

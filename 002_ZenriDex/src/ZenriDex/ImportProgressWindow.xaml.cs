@@ -17,9 +17,10 @@ namespace ZenriDex
 
         /// <summary>
         /// async void, so an exception escaping the try would not reach any caller; every outcome
-        /// is caught below and ends in MarkDone so Cancel becomes Close.
+        /// is caught below and ends in MarkDone so Cancel becomes Close. With descriptionsOnly it
+        /// runs only the description pass, for listings an earlier import left without one.
         /// </summary>
-        public async void StartImport(string connectionString, EbayAccountContext ctx)
+        public async void StartImport(string connectionString, EbayAccountContext ctx, bool descriptionsOnly = false)
         {
             var svc = new EbayBulkImportService(connectionString, ctx);
 
@@ -38,16 +39,17 @@ namespace ZenriDex
 
             try
             {
-                TotalImported = await svc.RunPass1Async(_cts.Token);
+                TotalImported = descriptionsOnly ? await svc.RunPass2Async(_cts.Token) : await svc.RunPass1Async(_cts.Token);
+                string counted = descriptionsOnly ? "descriptions fetched" : "listings imported";
                 Dispatcher.Invoke(() =>
                 {
                     progressImport.IsIndeterminate = false;
                     progressImport.Value = progressImport.Maximum;
-                    lblStatus.Text = $"✓ {TotalImported:N0} listings imported.";
+                    lblStatus.Text = $"✓ {TotalImported:N0} {counted}.";
                     lblTitle.Text = "✓ Import Complete";
                     lblSubtitle.Text = "";
                     MarkDone();
-                    OnStatusUpdate?.Invoke($"✓ Import complete — {TotalImported:N0} listings.");
+                    OnStatusUpdate?.Invoke($"✓ Import complete — {TotalImported:N0} {counted}.");
                 });
             }
             catch (OperationCanceledException)

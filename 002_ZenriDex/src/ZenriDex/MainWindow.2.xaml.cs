@@ -680,6 +680,10 @@ namespace ZenriDex
             };
 
             importWindow.Show();
+            importWindow.StartImport(AppSettings.ConnectionString, _currentAccountContext, descriptionsOnly: true);
+
+            // The fetched descriptions are in the database; reloading shows them.
+            importWindow.Closed += async (s, args) => await LoadListingAsync();
         }
     }
 }

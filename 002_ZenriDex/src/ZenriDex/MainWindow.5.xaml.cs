@@ -2,6 +2,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using Calrator;
 using Calrator.Data;
+using Calrator.Licensing;
 using Calrator.Models;
 using Calrator.Services;
 using ZenriDex.Controls;
@@ -591,6 +592,7 @@ namespace ZenriDex
         /// </summary>
         private async void OnBulkEdit()
         {
+            if (!PlanAllows(CurrentLicense.Entitlements.BulkEdit, "Bulk Edit")) return;
             var selected = listingGrid.SelectedItems.Cast<ListingRow>().ToList();
             if (selected.Count == 0)
             {

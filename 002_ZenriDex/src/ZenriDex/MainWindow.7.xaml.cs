@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using QRCoder;
 using Calrator.Data;
 using Calrator.Helpers;
+using Calrator.Licensing;
 using Calrator.Models;
 using Calrator.Services;
 using ZenriDex;
@@ -244,6 +245,8 @@ namespace ZenriDex
         {
             // Guard: prevent multiple OAuth windows from opening simultaneously
             if (_addingAccount) return;
+            if (!PlanAllows(_userAccounts.Count < CurrentLicense.Entitlements.MaxEbayAccounts,
+                    $"More than {CurrentLicense.Entitlements.MaxEbayAccounts} eBay account(s)")) return;
             // The flag is reset in finally, so a failed or cancelled OAuth run does not block
             // later attempts.
             _addingAccount = true;
@@ -275,6 +278,7 @@ namespace ZenriDex
                         LoadCategoriesFromDbAsync()
                     );
                     LoadItemLocationDropdown(forceRefresh: true);
+                    ReinitializeTabsOnNextOpen();
                     await InitializeDataAsync();
 
                     lblStatus.Text = "✓ New eBay account connected";
@@ -338,6 +342,9 @@ namespace ZenriDex
             }
 
             await LoadAccountDropdownAsync();
+            // The open tabs get the reloaded account list.
+            ReinitializeTabsOnNextOpen();
+            OpenInventoryTabOnStartup();
             lblStatus.Text = $"✓ {account.Label} disconnected";
         }
 
@@ -643,6 +650,7 @@ namespace ZenriDex
 
         private void OnAdvancedSearchOpen(object sender, RoutedEventArgs e)
         {
+            if (!PlanAllows(CurrentLicense.Entitlements.AdvancedSearch, "Advanced Search")) return;
             var shippingNames = _shippingPolicies?.Select(p => p.Name);
             var returnNames   = _returnPolicies?.Select(p => p.Name);
             var paymentNames  = _paymentPolicies?.Select(p => p.Name);

@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Calrator;
 using Calrator.Helpers;
+using Calrator.Licensing;
 using Calrator.Models;
 using Calrator.Services;
 using ZenriDex.Controls;
@@ -68,6 +69,13 @@ namespace ZenriDex
 
             SettingsService.Instance.PreferencesChanged += OnPreferencesChanged;
             Loaded += OnMainWindowLoaded;
+
+            // Unread messages plus open offers, in the tab's header; nothing when there are none.
+            messagesPanel.NotificationCountChanged += count =>
+            {
+                lblMessagesCount.Text = $"({count})";
+                lblMessagesCount.Visibility = count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            };
         }
 
         private async void OnMainWindowLoaded(object sender, RoutedEventArgs e)
@@ -122,6 +130,31 @@ namespace ZenriDex
             listingGrid.FontSize = SettingsService.Instance.GetGridFontSizeValue();
             ApplyEditorFieldFontSize(SettingsService.Instance.GetEditorFontSizeValue());
             ApplyColumnVisibility(prefs);
+            ApplyEditorFieldVisibility(prefs);
+
+            // A new style derived from the base is set each time, so heights never stack.
+            var rowStyle = new Style(typeof(ListViewItem), (Style)FindResource("ListingRowStyle"));
+            rowStyle.Setters.Add(new Setter(HeightProperty, (double)(prefs.GridRowHeight > 0 ? prefs.GridRowHeight : 32)));
+            listingGrid.ItemContainerStyle = rowStyle;
+        }
+
+        /// <summary>
+        /// Shows or hides each editor field with its label, as chosen in Settings. The editor has
+        /// no Lot Size or Scheduled field, so ShowLotSize and ShowScheduled have nothing to hide.
+        /// </summary>
+        private void ApplyEditorFieldVisibility(AppPreferences prefs)
+        {
+            foreach (var (field, show) in new (FrameworkElement, bool)[]
+                     {
+                         (fieldSku, prefs.ShowSKU), (fieldPrice, prefs.ShowPrice), (fieldQuantity, prefs.ShowQuantity),
+                         (fieldCondition, prefs.ShowCondition), (fieldDuration, prefs.ShowDuration),
+                         (fieldShipping, prefs.ShowShipping), (fieldPayment, prefs.ShowPayment), (fieldReturns, prefs.ShowReturns),
+                         (fieldWeight, prefs.ShowWeight), (fieldDimensions, prefs.ShowDimensions),
+                         (fieldItemLocation, prefs.ShowItemLocation), (fieldCategory, prefs.ShowCategory),
+                         (fieldStoreCategory, prefs.ShowStoreCategory), (fieldDescription, prefs.ShowDescription),
+                         (fieldPictures, prefs.ShowPictures), (fieldNotes, prefs.ShowNotes), (fieldVat, prefs.ShowVAT)
+                     })
+                field.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void ApplyEditorFieldFontSize(double size)
@@ -144,6 +177,7 @@ namespace ZenriDex
         {
             var tab = mainTabs.Items.OfType<TabItem>().FirstOrDefault(t => (t.Tag as string) == tabName);
             if (tab == null) return;
+            if (tabName == TAB_QUICKLIST && !PlanAllows(CurrentLicense.Entitlements.QuickList, "Quick List")) return;
             tab.Visibility = Visibility.Visible;
 
             string conn = AppSettings.ConnectionString;
@@ -205,6 +239,27 @@ namespace ZenriDex
             SaveOpenTabs();
         }
 
+        /// <summary>
+        /// Open tabs are initialised again, with the current account and account list, when
+        /// OpenInventoryTabOnStartup (run by InitializeDataAsync) reopens them.
+        /// </summary>
+        private void ReinitializeTabsOnNextOpen()
+        {
+            _salesInitialized = _messagesInitialized = _settingsInitialized = false;
+            _quickListInitialized = _smartListInitialized = false;
+        }
+
+        /// <summary>
+        /// Whether the licence plan includes the feature; when it does not, the user is told so.
+        /// </summary>
+        private bool PlanAllows(bool included, string feature)
+        {
+            if (!included)
+                MessageBox.Show($"{feature} is not included in your {CurrentLicense.Entitlements.PlanName} plan.",
+                    "Not in your plan", MessageBoxButton.OK, MessageBoxImage.Information);
+            return included;
+        }
+
         private void OnOpenTabClick(object sender, RoutedEventArgs e)
         {
             OpenTab((sender as FrameworkElement)?.Tag as string);
@@ -251,10 +306,7 @@ namespace ZenriDex
                 SyncSchedulerRegistry.StartForAccount(AppSettings.ConnectionString, _activeAccountContext);
             SubscribeToCurrentAccountScheduler();
 
-            // Open tabs are initialised again for the new account when InitializeDataAsync
-            // reopens them.
-            _salesInitialized = _messagesInitialized = _settingsInitialized = false;
-            _quickListInitialized = _smartListInitialized = false;
+            ReinitializeTabsOnNextOpen();
 
             await Task.WhenAll(
                 LoadPoliciesAsync(),

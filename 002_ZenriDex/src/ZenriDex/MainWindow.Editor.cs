@@ -164,8 +164,22 @@ namespace ZenriDex
         private async Task DoSaveAsync()
         {
             if (_currentlyEditing == null) return;
-            await PushEditorToModel(_currentlyEditing);
-            await AutoSaveAsync(_currentlyEditing);
+            var listing = _currentlyEditing;
+            if (editorTabs.SelectedItem == tabPictures) SavePicTabToModel();
+            await PushEditorToModel(listing);
+            await AutoSaveAsync(listing);
+
+            // Pictures are keyed by ListingId, which a new listing has only after its save.
+            if (listing.Pictures == null || listing.ListingId <= 0) return;
+            try
+            {
+                await _pictureRepo.SavePicturesAsync(listing.ListingId, listing.Pictures);
+                _photoCache.Set(listing.ListingId, listing.Pictures);
+            }
+            catch (Exception ex)
+            {
+                lblStatus.Text = "Saving pictures failed: " + ex.Message;
+            }
         }
 
         // ── Quiet auto-save (no confirmation dialog) ──────────────────
@@ -558,8 +572,7 @@ namespace ZenriDex
                 await descEditor.CoreWebView2.ExecuteScriptAsync("startTitleDictation()");
         }
 
-        // ── Messages from JS: not wired; the handler InitializeDescEditorAsync attaches (it also
-        // applies _pendingDescHtml on 'ready', and a dictated title replaces the title) is the one in use.
+        // ── Messages from JS ───────────────────────────────────
         private async void DescEditor_WebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
             string message = e.TryGetWebMessageAsString();
@@ -583,6 +596,8 @@ namespace ZenriDex
             else if (message.StartsWith("titleText:"))
             {
                 string spokenText = message.Substring("titleText:".Length);
+                // Dictated text is appended after the existing title, and the caret moves to the
+                // end so typing continues there.
                 txtTitle.Text += spokenText;
                 txtTitle.Focus();
                 txtTitle.CaretIndex = txtTitle.Text.Length;
