@@ -794,8 +794,8 @@ WHERE CategoryId = @categoryId;";
         // "very good" before "good", because the later patterns are substrings of the earlier
         // ones. Plain "new" is only an exact match, so "like new" never lands in the "new" bucket.
         string? bucket;
-        if (wanted.Contains("brand new") || wanted == "new" || wanted.Contains("new with")) bucket = "new";
-        else if (wanted.Contains("like new") || wanted.Contains("near mint") || wanted == "mint") bucket = "like new";
+        if (wanted.Contains("like new") || wanted.Contains("near mint") || wanted == "mint") bucket = "like new";
+        else if (wanted.Contains("brand new") || wanted == "new" || wanted.Contains("new with")) bucket = "new";
         else if (wanted.Contains("very good") || wanted.Contains("excellent")) bucket = "very good";
         else if (wanted.Contains("acceptable") || wanted.Contains("fair") || wanted.Contains("poor")) bucket = "acceptable";
         else if (wanted.Contains("good")) bucket = "good";
