@@ -52,6 +52,7 @@ public sealed class PairingRulesTests : IDisposable
         MoveWindowIntoThePast(old);
 
         var renewed = Pairing("new");
+        Assert.False(renewed.IsExpired());
         Assert.True(renewed.Authorize("new"));
         Assert.Equal("new", renewed.GetState().Token);
         Assert.True(renewed.GetState().ExpiresUtc > DateTime.UtcNow.AddHours(23));

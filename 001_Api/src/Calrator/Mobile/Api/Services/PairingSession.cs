@@ -94,7 +94,8 @@ public sealed class PairingSessionService
     public bool IsExpired()
     {
         var state = GetState();
-        return state.ExpiresUtc.HasValue && state.ExpiresUtc.Value <= DateTime.UtcNow;
+        return string.Equals(state.Token, _configuredToken, StringComparison.Ordinal)
+            && state.ExpiresUtc.HasValue && state.ExpiresUtc.Value <= DateTime.UtcNow;
     }
 
     /// <summary>
