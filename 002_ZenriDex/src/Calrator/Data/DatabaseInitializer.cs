@@ -1382,7 +1382,7 @@ namespace Calrator.Data
             END",
 
             // ---------------------------------------------------------------
-            // v26c (legacy): Keep one row per order, preferring non-legacy
+            // v26c (legacy): Keep one row per line item, preferring non-legacy
             // and most recently synced rows.
             // ---------------------------------------------------------------
             @"IF NOT EXISTS (
@@ -1390,7 +1390,7 @@ namespace Calrator.Data
             )
             AND EXISTS (SELECT * FROM sysobjects WHERE name='SalesOrders' AND xtype='U')
             BEGIN
-                -- Create a CTE that finds duplicate orders (same UserID, AccountID, EbayOrderNumber)
+                -- Create a CTE that finds duplicate line items (same UserID, AccountID, EbayOrderNumber, EbayItemId)
                 -- and marks the oldest legacy rows for deletion, keeping the newest row.
                 WITH RankedRows AS (
                     SELECT 
@@ -1400,7 +1400,7 @@ namespace Calrator.Data
                         EbayOrderNumber,
                         EbayItemId,
                         ROW_NUMBER() OVER (
-                            PARTITION BY UserID, AccountID, EbayOrderNumber 
+                            PARTITION BY UserID, AccountID, EbayOrderNumber, EbayItemId
                             ORDER BY 
                                 -- Prefer non-legacy rows (real eBay itemIds or fallback IDs)
                                 CASE WHEN EbayItemId LIKE '_LEGACY_%' THEN 1 ELSE 0 END,
