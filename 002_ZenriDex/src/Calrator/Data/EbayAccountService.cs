@@ -192,7 +192,7 @@ namespace Calrator.Data
                 var first = shippingOptions[0];
                 var costType = first["costType"]?.Value<string>();
                 var services = first["shippingServices"] as JArray;
-                var serviceCode = services?[0]?["shippingServiceCode"]?.Value<string>();
+                var serviceCode = services?.FirstOrDefault()?["shippingServiceCode"]?.Value<string>();
                 // Empty parts are dropped, so a missing cost type yields just the service code and
                 // nothing yields null, later filtered out below.
                 serviceStr = string.Join(", ",
