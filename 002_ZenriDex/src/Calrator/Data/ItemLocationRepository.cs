@@ -247,11 +247,8 @@ namespace Calrator.Data
             if (!string.IsNullOrWhiteSpace(listing.PostalCode))
                 return listing;   // already set – nothing to do
 
-            if (!listing.ItemLocationId.HasValue)
-                return listing;   // no saved location to load from
-
-            // Try loading from ItemLocations table
-            var loc = await GetByIdAsync(listing.ItemLocationId.Value);
+            // Try loading from ItemLocations table; with no saved location the check below throws
+            var loc = listing.ItemLocationId.HasValue ? await GetByIdAsync(listing.ItemLocationId.Value) : null;
             if (loc != null && !string.IsNullOrWhiteSpace(loc.PostalCode))
             {
                 listing.PostalCode = loc.PostalCode;
