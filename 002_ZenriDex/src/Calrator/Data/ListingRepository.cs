@@ -160,7 +160,7 @@ namespace Calrator.Data
                 FROM (
                     SELECT
                         ListingID, UserID, AccountID, EbayItemId,
-                        Title, SubTitle, Price, Quantity, QuantityToList, Sku,
+                        Title, SubTitle, Description, Price, Quantity, QuantityToList, Sku,
                         ConditionID, ConditionName, ConditionDescription,
                         CategoryID, CategoryName, EbayCategoryId, EbayCategoryName,
                         StoreCategoryID, StoreCategoryName,
