@@ -31,7 +31,7 @@ namespace Calrator.Data {
         /// the table's columns.
         /// </summary>
         private class SalesOrderRow {
-            public int SalesOrderID { get; set; }
+            public int OrderID { get; set; }
             public int UserID { get; set; }
             public int AccountID { get; set; }
             public string EbayOrderNumber { get; set; }
@@ -498,18 +498,17 @@ namespace Calrator.Data {
         public async Task<int> DeduplicateOrdersAsync() {
             using (var conn = new SqlConnection(_connectionString)) {
                 await conn.OpenAsync();
-                // Keeps one row per UserID, AccountID and EbayOrderNumber: the one with the latest
-                // LastSyncedAt, with ties going to the highest OrderID. In SQL Server, NULL
-                // LastSyncedAt values sort last under DESC, so a synced row wins over an unsynced
-                // one. EbayItemId is not part of the partition, so rows of one order with
-                // different item ids also collapse to a single row. Three rows for one order leave
-                // one row and count 2 deletions.
+                // Keeps one row per UserID, AccountID, EbayOrderNumber and EbayItemId: the one with
+                // the latest LastSyncedAt, with ties going to the highest OrderID. In SQL Server,
+                // NULL LastSyncedAt values sort last under DESC, so a synced row wins over an unsynced
+                // one. EbayItemId is part of the partition, so rows of one order with different item
+                // ids are all kept. Three rows for one order item leave one row and count 2 deletions.
                 const string sql = @"
                 WITH Ranked AS (
                     SELECT 
                         OrderID,
                         ROW_NUMBER() OVER (
-                            PARTITION BY UserID, AccountID, EbayOrderNumber 
+                            PARTITION BY UserID, AccountID, EbayOrderNumber, EbayItemId 
                             ORDER BY LastSyncedAt DESC, OrderID DESC
                         ) AS rn
                     FROM dbo.SalesOrders
@@ -529,11 +528,11 @@ namespace Calrator.Data {
             }
         }
         /// <summary>
-        /// OrderId carries the numeric SalesOrderID as text. AccountID is not copied onto the
+        /// OrderId carries the numeric OrderID as text. AccountID is not copied onto the
         /// model.
         /// </summary>
         private static SalesOrder MapRow(SalesOrderRow r) => new SalesOrder {
-            OrderId = r.SalesOrderID.ToString(),
+            OrderId = r.OrderID.ToString(),
             UserID = r.UserID,
             EbayOrderNumber = r.EbayOrderNumber,
             EbayItemId = r.EbayItemId,
