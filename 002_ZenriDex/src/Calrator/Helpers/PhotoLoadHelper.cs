@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net.Http;
 using System.Windows.Media.Imaging;
 
 namespace Calrator.Helpers
@@ -24,7 +25,10 @@ namespace Calrator.Helpers
             {
                 var img = new BitmapImage();
                 img.BeginInit();
-                img.UriSource        = new Uri(url, UriKind.Absolute);
+                using (var client = new HttpClient())
+                {
+                    img.StreamSource = new MemoryStream(client.GetByteArrayAsync(new Uri(url, UriKind.Absolute)).GetAwaiter().GetResult());
+                }
                 // OnLoad decodes the whole image inside EndInit, so the stream is not held open
                 // after this method returns.
                 img.CacheOption      = BitmapCacheOption.OnLoad;
