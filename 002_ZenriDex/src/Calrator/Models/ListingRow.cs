@@ -185,8 +185,7 @@ namespace Calrator.Models
         public string ConditionDescription
         {
             get => _conditionDescription;
-            // Unlike ConditionName, changing this does not mark the row dirty.
-            set { _conditionDescription = value; OnPropertyChanged(nameof(ConditionDescription)); }
+            set { _conditionDescription = value; OnPropertyChanged(nameof(ConditionDescription)); MarkDirty(); }
         }
         public string EbayCategoryId
         {
