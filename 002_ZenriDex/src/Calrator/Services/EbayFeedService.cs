@@ -332,8 +332,8 @@ namespace Calrator.Services
 
                 batch.Add(row);
 
-                // The final partial batch is flushed on the last line; if that line is skipped as
-                // unmappable, rows still queued are never saved.
+                // The final partial batch is flushed on the last line; any rows still queued when
+                // the loop ends are flushed after it.
                 bool isLastItem = (i == lines.Count - 1);
                 bool batchFull  = batch.Count >= UpsertBatchSize;
 
@@ -354,6 +354,22 @@ namespace Calrator.Services
                     }
                     batch.Clear();
                 }
+            }
+
+            if (batch.Count > 0)
+            {
+                try
+                {
+                    await repo.SaveListingAsync(batch);
+                    upserted += batch.Count;
+                    OnProgress?.Invoke(upserted, total, $"Feed API — {upserted:N0} of {total:N0} listings upserted...");
+                    OnStatusUpdate?.Invoke($"Upserting: {upserted:N0}/{total:N0}...");
+                }
+                catch (Exception ex)
+                {
+                    OnError?.Invoke($"Batch upsert failed on final batch: {ex.Message}");
+                }
+                batch.Clear();
             }
 
             return upserted;
