@@ -410,7 +410,8 @@ namespace Calrator.Services
             {
                 // Combine lineItems by legacyItemId (or title fallback)
                 var mergedLines = new System.Collections.Generic.Dictionary<string, JToken>(StringComparer.OrdinalIgnoreCase);
-                var mergedQuantities = new System.Collections.Generic.Dictionary<string, int>();
+                var mergedQuantities = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+                var mergedCosts = new System.Collections.Generic.Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
 
                 foreach (var li in lineItems)
                 {
@@ -434,6 +435,11 @@ namespace Calrator.Services
                     // row with quantity 5.
                     if (int.TryParse(qStr, out var qVal)) mergedQuantities[key] += qVal;
                     else mergedQuantities[key] += 1;
+
+                    var cStr = li["lineItemCost"]?["value"]?.Value<string>();
+                    if (decimal.TryParse(cStr, System.Globalization.NumberStyles.Any,
+                                         System.Globalization.CultureInfo.InvariantCulture, out var cVal))
+                        mergedCosts[key] = (mergedCosts.TryGetValue(key, out var prevCost) ? prevCost : 0m) + cVal;
                 }
 
                 // Only the first aggregated row carries the order's shipping
@@ -454,6 +460,8 @@ namespace Calrator.Services
                     // own value.
                     JObject mergedObj = JObject.FromObject(mergedJson);
                     mergedObj["quantity"] = mergedQuantities[mergedId].ToString();
+                    if (mergedCosts.TryGetValue(mergedId, out var mergedCost) && mergedObj["lineItemCost"] is JObject costObj)
+                        costObj["value"] = mergedCost.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
                     result.Add(BuildOrderLine(ebayOrderNumber, orderDate, mergedObj,
                                               isFirst ? shippingPrice : 0m,
