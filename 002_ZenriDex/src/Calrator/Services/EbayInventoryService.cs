@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -222,7 +223,7 @@ namespace Calrator.Services
                 {
                     price = new
                     {
-                        value = listing.Price?.ToString("F2") ?? "0.00",
+                        value = listing.Price?.ToString("F2", CultureInfo.InvariantCulture) ?? "0.00",
                         currency = "USD"
                     }
                 },
@@ -241,10 +242,10 @@ namespace Calrator.Services
                     {
                         bestOfferEnabled = true,
                         autoAcceptPrice = listing.BestOfferAutoAcceptPrice.HasValue
-                            ? new { value = listing.BestOfferAutoAcceptPrice.Value.ToString("F2"), currency = "USD" }
+                            ? new { value = listing.BestOfferAutoAcceptPrice.Value.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" }
                             : null,
                         minimumOfferPrice = listing.MinimumBestOfferPrice.HasValue
-                            ? new { value = listing.MinimumBestOfferPrice.Value.ToString("F2"), currency = "USD" }
+                            ? new { value = listing.MinimumBestOfferPrice.Value.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" }
                             : null
                     }
                     : (object)new { bestOfferEnabled = false },
@@ -332,13 +333,23 @@ namespace Calrator.Services
                 throw new ArgumentException(
                     "listing.OfferId is required for UpdateOffer. Ensure dbo.Listing.OfferId was populated when the item was created.");
 
-            // Only price, policies and best offer terms are sent here.
+            // The offer body is sent in full, because this call replaces the whole offer.
             // Quantity changes go through BulkUpdatePriceQuantityAsync via SKU instead.
+            string sku = listing.Sku ?? listing.EbayItemId ?? listing.ListingId.ToString();
             var body = new
             {
+                sku = sku,
+                marketplaceId = "EBAY_US",
+                format = "FIXED_PRICE",
+                listingDuration = "GTC",
+                categoryId = listing.EbayCategoryId,
+                storeCategoryNames = !string.IsNullOrEmpty(listing.StoreCategoryId)
+                                     ? new[] { listing.StoreCategoryId }
+                                     : null,
+                listingDescription = listing.Description ?? "",
                 pricingSummary = new
                 {
-                    price = new { value = listing.Price?.ToString("F2") ?? "0.00", currency = "USD" }
+                    price = new { value = listing.Price?.ToString("F2", CultureInfo.InvariantCulture) ?? "0.00", currency = "USD" }
                 },
                 listingPolicies = new
                 {
@@ -351,10 +362,10 @@ namespace Calrator.Services
                     {
                         bestOfferEnabled = true,
                         autoAcceptPrice = listing.BestOfferAutoAcceptPrice.HasValue
-                            ? new { value = listing.BestOfferAutoAcceptPrice.Value.ToString("F2"), currency = "USD" }
+                            ? new { value = listing.BestOfferAutoAcceptPrice.Value.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" }
                             : null,
                         minimumOfferPrice = listing.MinimumBestOfferPrice.HasValue
-                            ? new { value = listing.MinimumBestOfferPrice.Value.ToString("F2"), currency = "USD" }
+                            ? new { value = listing.MinimumBestOfferPrice.Value.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" }
                             : null
                     }
                     : (object)new { bestOfferEnabled = false }
@@ -392,7 +403,7 @@ namespace Calrator.Services
                     },
                     offers = new[]
                     {
-                        new { price = new { value = price.ToString("F2"), currency = "USD" } }
+                        new { price = new { value = price.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" } }
                     }
                 });
             }
@@ -833,16 +844,20 @@ namespace Calrator.Services
             // Map Trading API numeric IDs → Inventory API enum strings.
             if (conditionId.HasValue)
             {
-                // Any ID not listed here, including a known used ID, falls to USED_GOOD.
+                // Any ID not listed here falls to USED_GOOD.
                 switch (conditionId.Value)
                 {
                     case 1000: return "NEW";
-                    case 1500: return "LIKE_NEW";
+                    case 1500: return "NEW_OTHER";
                     case 2000: return "EXCELLENT_REFURBISHED";
-                    case 3000: return "VERY_GOOD_REFURBISHED";
-                    case 4000: return "GOOD_REFURBISHED";
-                    case 5000: return "SELLER_REFURBISHED";
-                    case 6000: return "USED_EXCELLENT";
+                    case 2020: return "VERY_GOOD_REFURBISHED";
+                    case 2030: return "GOOD_REFURBISHED";
+                    case 2500: return "SELLER_REFURBISHED";
+                    case 2750: return "LIKE_NEW";
+                    case 3000: return "USED_EXCELLENT";
+                    case 4000: return "USED_VERY_GOOD";
+                    case 5000: return "USED_GOOD";
+                    case 6000: return "USED_ACCEPTABLE";
                     case 7000: return "FOR_PARTS_OR_NOT_WORKING";
                     default: return "USED_GOOD";
                 }
@@ -852,13 +867,13 @@ namespace Calrator.Services
             if (string.IsNullOrEmpty(conditionName)) return "USED_GOOD";
 
             // The checks run in order, and the first substring match decides the result. Any name
-            // containing "new" returns NEW before the later checks run.
+            // containing "new" that matched no earlier check returns NEW.
             var name = conditionName.ToLower();
-            if (name.Contains("new")) return "NEW";
-            if (name.Contains("open box")) return "LIKE_NEW";
+            if (name.Contains("open box")) return "NEW_OTHER";
+            if (name.Contains("like new")) return "LIKE_NEW";
             if (name.Contains("refurbished")) return "EXCELLENT_REFURBISHED";
-            if (name.Contains("like new")) return "VERY_GOOD_REFURBISHED";
-            if (name.Contains("very good")) return "GOOD_REFURBISHED";
+            if (name.Contains("new")) return "NEW";
+            if (name.Contains("very good")) return "USED_VERY_GOOD";
             if (name.Contains("good")) return "USED_GOOD";
             if (name.Contains("acceptable")) return "USED_ACCEPTABLE";
             if (name.Contains("for parts")) return "FOR_PARTS_OR_NOT_WORKING";
@@ -871,12 +886,16 @@ namespace Calrator.Services
             switch (conditionEnum)
             {
                 case "NEW":                       return 1000;
-                case "LIKE_NEW":                  return 1500;
+                case "NEW_OTHER":                 return 1500;
+                case "LIKE_NEW":                  return 2750;
                 case "EXCELLENT_REFURBISHED":     return 2000;
-                case "VERY_GOOD_REFURBISHED":     return 3000;
-                case "GOOD_REFURBISHED":          return 4000;
-                case "SELLER_REFURBISHED":        return 5000;
-                case "USED_EXCELLENT":            return 6000;
+                case "VERY_GOOD_REFURBISHED":     return 2020;
+                case "GOOD_REFURBISHED":          return 2030;
+                case "SELLER_REFURBISHED":        return 2500;
+                case "USED_EXCELLENT":            return 3000;
+                case "USED_VERY_GOOD":            return 4000;
+                case "USED_GOOD":                 return 5000;
+                case "USED_ACCEPTABLE":           return 6000;
                 case "FOR_PARTS_OR_NOT_WORKING":  return 7000;
                 default:                          return null;
             }
