@@ -46,7 +46,7 @@ namespace Calrator.Services
                           <GetSellerListRequest xmlns=""urn:ebay:apis:eBLBaseComponents"">
                             <RequesterCredentials><eBayAuthToken>{token}</eBayAuthToken></RequesterCredentials>
                             <Pagination><EntriesPerPage>1</EntriesPerPage><PageNumber>1</PageNumber></Pagination>
-                              <EndTimeFrom>{DateTime.UtcNow.AddDays(-30):yyyy-MM-ddTHH:mm:ss.fffZ}</EndTimeFrom>
+                              <EndTimeFrom>{DateTime.UtcNow:yyyy-MM-ddTHH:mm:ss.fffZ}</EndTimeFrom>
                               <EndTimeTo>{DateTime.UtcNow.AddDays(120):yyyy-MM-ddTHH:mm:ss.fffZ}</EndTimeTo>
                             <GranularityLevel>Fine</GranularityLevel>
                             <Sort>2</Sort>
@@ -336,11 +336,11 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             if (listing.BestOfferEnabled)
             {
                 string autoAcceptXml = listing.BestOfferAutoAcceptPrice.HasValue
-                    ? $"        <BestOfferAutoAcceptPrice currencyID=\"USD\">{listing.BestOfferAutoAcceptPrice.Value:F2}</BestOfferAutoAcceptPrice>"
+                    ? $"        <BestOfferAutoAcceptPrice currencyID=\"USD\">{FormatPrice(listing.BestOfferAutoAcceptPrice.Value)}</BestOfferAutoAcceptPrice>"
                     : "";
 
                 string minOfferXml = listing.MinimumBestOfferPrice.HasValue
-                    ? $"        <MinimumBestOfferPrice currencyID=\"USD\">{listing.MinimumBestOfferPrice.Value:F2}</MinimumBestOfferPrice>"
+                    ? $"        <MinimumBestOfferPrice currencyID=\"USD\">{FormatPrice(listing.MinimumBestOfferPrice.Value)}</MinimumBestOfferPrice>"
                     : "";
 
                 bestOfferXml =
@@ -371,12 +371,12 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         <CategoryID>{listing.EbayCategoryId}</CategoryID>
       </PrimaryCategory>
       {(!string.IsNullOrEmpty(listing.StoreCategoryId) ? $"<Storefront><StoreCategoryID>{listing.StoreCategoryId}</StoreCategoryID></Storefront>" : "")}
-      <StartPrice currencyID=""USD"">{listing.Price:F2}</StartPrice>
+      <StartPrice currencyID=""USD"">{FormatPrice(listing.Price)}</StartPrice>
       <Quantity>{listing.Quantity}</Quantity>
       <ListingType>{(string.Equals(listing.ListingType, "Auction", StringComparison.OrdinalIgnoreCase) || string.Equals(listing.ListingType, "Chinese", StringComparison.OrdinalIgnoreCase) ? "Chinese" : "FixedPriceItem")}</ListingType>
       <ListingDuration>{(string.Equals(listing.ListingType, "Auction", StringComparison.OrdinalIgnoreCase) || string.Equals(listing.ListingType, "Chinese", StringComparison.OrdinalIgnoreCase) ? (string.IsNullOrEmpty(listing.ListingDuration) ? "Days_7" : (listing.ListingDuration.StartsWith("Days_") ? listing.ListingDuration : "Days_" + listing.ListingDuration)) : "GTC")}</ListingDuration>
-      {(listing.ReservePrice.HasValue && listing.ReservePrice.Value > 0 ? $"<ReservePrice currencyID=\"USD\">{listing.ReservePrice.Value:F2}</ReservePrice>" : "")}
-      {(listing.BuyItNowPrice.HasValue && listing.BuyItNowPrice.Value > 0 ? $"<BuyItNowPrice currencyID=\"USD\">{listing.BuyItNowPrice.Value:F2}</BuyItNowPrice>" : "")}
+      {(listing.ReservePrice.HasValue && listing.ReservePrice.Value > 0 ? $"<ReservePrice currencyID=\"USD\">{FormatPrice(listing.ReservePrice.Value)}</ReservePrice>" : "")}
+      {(listing.BuyItNowPrice.HasValue && listing.BuyItNowPrice.Value > 0 ? $"<BuyItNowPrice currencyID=\"USD\">{FormatPrice(listing.BuyItNowPrice.Value)}</BuyItNowPrice>" : "")}
       {(listing.ScheduledAt.HasValue ? $"<ScheduleTime>{listing.ScheduledAt.Value.ToUniversalTime():yyyy-MM-ddTHH:mm:ss.fffZ}</ScheduleTime>" : "")}
       <Country>{EscapeXml(country)}</Country>
       <Currency>USD</Currency>
@@ -513,10 +513,10 @@ $@"    <SellerProfiles>
             if (listing.BestOfferEnabled)
             {
                 string autoPriceXml = listing.BestOfferAutoAcceptPrice.HasValue
-                    ? $"<BestOfferAutoAcceptPrice currencyID=\"USD\">{listing.BestOfferAutoAcceptPrice.Value:F2}</BestOfferAutoAcceptPrice>"
+                    ? $"<BestOfferAutoAcceptPrice currencyID=\"USD\">{FormatPrice(listing.BestOfferAutoAcceptPrice.Value)}</BestOfferAutoAcceptPrice>"
                     : "";
                 string minPriceXml = listing.MinimumBestOfferPrice.HasValue
-                    ? $"<MinimumBestOfferPrice currencyID=\"USD\">{listing.MinimumBestOfferPrice.Value:F2}</MinimumBestOfferPrice>"
+                    ? $"<MinimumBestOfferPrice currencyID=\"USD\">{FormatPrice(listing.MinimumBestOfferPrice.Value)}</MinimumBestOfferPrice>"
                     : "";
                 if (!string.IsNullOrEmpty(autoPriceXml) || !string.IsNullOrEmpty(minPriceXml))
                 {
@@ -536,7 +536,7 @@ $@"    <SellerProfiles>
       <PrimaryCategory>
         <CategoryID>{listing.EbayCategoryId}</CategoryID>
       </PrimaryCategory>
-      <StartPrice currencyID=""USD"">{listing.Price:F2}</StartPrice>
+      <StartPrice currencyID=""USD"">{FormatPrice(listing.Price)}</StartPrice>
       <Quantity>{listing.Quantity}</Quantity>
       <Country>{EscapeXml(country)}</Country>
       {(!string.IsNullOrEmpty(postal) ? $"<PostalCode>{EscapeXml(postal)}</PostalCode>" : "")}
@@ -601,7 +601,7 @@ $@"    <SellerProfiles>
     <Item>
       <ItemID>{ebayItemId}</ItemID>
       <Title>{EscapeXml(title)}</Title>
-      <StartPrice currencyID=""USD"">{price:F2}</StartPrice>
+      <StartPrice currencyID=""USD"">{FormatPrice(price)}</StartPrice>
       <Quantity>{qty}</Quantity>
       <Description><![CDATA[{description}]]></Description>
     </Item>
@@ -1134,7 +1134,6 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             catch (Exception ex) when (
                 ex.Message.Contains("Invalid item ID") ||
                 ex.Message.Contains("Item not found") ||
-                ex.Message.Contains("17") ||
                 ex.Message.Contains("has been deleted") ||
                 ex.Message.Contains("you are not the seller") ||
                 ex.Message.Contains("cannot be accessed"))
@@ -1421,6 +1420,9 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
             return string.Equals(doc.Root?.Element(ns + "Ack")?.Value, expected, StringComparison.OrdinalIgnoreCase);
         }
 
+        private static string FormatPrice(IFormattable value) =>
+            value?.ToString("F2", CultureInfo.InvariantCulture) ?? "";
+
         private string EscapeXml(string s) =>
             s?.Replace("&", "&amp;")
                .Replace("<", "&lt;")
@@ -1507,7 +1509,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 ["marketplaceId"] = "EBAY_US",
                 ["format"] = "FIXED_PRICE",
                 ["availableQuantity"] = listing.Quantity,
-                ["pricingSummary"] = new { price = new { value = string.Format("{0:F2}", listing.Price), currency = "USD" } }
+                ["pricingSummary"] = new { price = new { value = FormatPrice(listing.Price), currency = "USD" } }
             };
 
             if (!string.IsNullOrEmpty(listing.EbayCategoryId))
@@ -1565,7 +1567,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 switch (conditionId.Value)
                 {
                     case 1000: return "NEW";
-                    case 1500: return "LIKE_NEW";
+                    case 1500: return "NEW_OTHER";
                     case 2000: return "SELLER_REFURBISHED";
                     case 2750: return "LIKE_NEW";
                     case 4000: return "USED_VERY_GOOD";
