@@ -137,7 +137,9 @@ namespace ZenriDex
 
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            DialogResult = false;
+            // On step 3 this is the Close button, enabled once the save has run, and it tells the
+            // caller that photos were assigned.
+            DialogResult = _currentStep == 3;
             Close();
         }
 
@@ -482,8 +484,7 @@ namespace ZenriDex
             btnCancel.Content = "Close";
             btnCancel.IsEnabled = true;
 
-            // Signal caller that photos were assigned
-            DialogResult = true;
+            // The caller is told that photos were assigned when the user clicks Close.
         }
     }
 
