@@ -481,7 +481,8 @@ namespace ZenriDex
 
             // Every condition is replaced on each sync, so categories missing from the new
             // response lose their rows.
-            using (var del = new SqlCommand("DELETE FROM dbo.CategoryConditions", conn))
+            using var tx = conn.BeginTransaction();
+            using (var del = new SqlCommand("DELETE FROM dbo.CategoryConditions", conn, tx))
                 await del.ExecuteNonQueryAsync();
 
             // 200 rows × 4 parameters = 800 parameters per statement, below SQL Server's limit of
@@ -495,7 +496,7 @@ namespace ZenriDex
                 sb.Append("INSERT INTO dbo.CategoryConditions (CategoryId,ConditionId,ConditionName,ConditionDescription) VALUES ");
                 // A new command per batch lets the parameter names @cid0…@desc199 restart for each
                 // batch.
-                using var cmd = new SqlCommand { Connection = conn };
+                using var cmd = new SqlCommand { Connection = conn, Transaction = tx };
                 for (int i = 0; i < batch.Count; i++)
                 {
                     if (i > 0) sb.Append(",");
@@ -509,6 +510,7 @@ namespace ZenriDex
                 cmd.CommandText = sb.ToString();
                 await cmd.ExecuteNonQueryAsync();
             }
+            tx.Commit();
         }
 
         private async Task SaveSpecificsForCategoryAsync(
