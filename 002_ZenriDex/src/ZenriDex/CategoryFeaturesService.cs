@@ -36,7 +36,7 @@ namespace ZenriDex
             _tokenService     = new EbayTokenService(connectionString, ctx);
         }
 
-        public async Task SyncAllAsync(IProgress<SyncProgress>? progress = null)
+        public async Task SyncAllAsync(IProgress<SyncProgress>? progress = null, CancellationToken ct = default)
         {
             // Runs before the token request and the network call, so the delete-and-insert in
             // SaveConditionsAsync always finds its table. It runs synchronously and blocks the
@@ -58,6 +58,8 @@ namespace ZenriDex
             // SaveConditionsAsync return early. In that case the previously stored conditions are
             // kept.
             var conditions = await FetchAllConditionsAsync(token);
+            // A cancel during the fetch keeps the stored conditions as they were.
+            ct.ThrowIfCancellationRequested();
             await SaveConditionsAsync(conditions);
 
             progress?.Report(new SyncProgress

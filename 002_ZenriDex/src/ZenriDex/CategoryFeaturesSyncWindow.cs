@@ -162,7 +162,7 @@ namespace ZenriDex
 
             try
             {
-                await service.SyncAllAsync(progress);
+                await service.SyncAllAsync(progress, _cts.Token);
                 // Forced to 100 because the last report may not have reached Total.
                 _bar.Value = 100;
                 _lblMessage.Text = "Sync complete. Close this window to continue.";
