@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
@@ -924,10 +925,12 @@ namespace ZenriDex
                 var ebayItemId = kvp.Key.Split('|')[0];
                 using (var delete = new SqlCommand(@"
                     DELETE FROM Pictures
-                    WHERE ListingID = (SELECT TOP 1 ListingID FROM Listing WHERE EbayItemId=@id)
+                    WHERE ListingID = (SELECT TOP 1 ListingID FROM Listing WHERE EbayItemId=@id AND UserID=@uid AND AccountID=@aid)
                 ", conn))
                 {
                     delete.Parameters.AddWithValue("@id", ebayItemId);
+                    delete.Parameters.AddWithValue("@uid", _ctx.UserId);
+                    delete.Parameters.AddWithValue("@aid", _ctx.AccountId);
                     await delete.ExecuteNonQueryAsync();
                 }
 
@@ -937,10 +940,12 @@ namespace ZenriDex
                 {
                     using var insert = new SqlCommand(@"
                         INSERT INTO Pictures (ListingID, EbayUrl)
-                        SELECT TOP 1 ListingID, @url FROM Listing WHERE EbayItemId=@id
+                        SELECT TOP 1 ListingID, @url FROM Listing WHERE EbayItemId=@id AND UserID=@uid AND AccountID=@aid
                     ", conn);
                     insert.Parameters.AddWithValue("@url", url);
                     insert.Parameters.AddWithValue("@id", ebayItemId);
+                    insert.Parameters.AddWithValue("@uid", _ctx.UserId);
+                    insert.Parameters.AddWithValue("@aid", _ctx.AccountId);
                     await insert.ExecuteNonQueryAsync();
                 }
             }
@@ -1141,7 +1146,7 @@ namespace ZenriDex
         // HELPERS
         // ==============================================================
         private decimal? ParseDecimal(string value) =>
-            decimal.TryParse(value, out var d) ? d : (decimal?)null;
+            decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out var d) ? d : (decimal?)null;
 
         private int? ParseInt(string value) =>
             int.TryParse(value, out var i) ? i : (int?)null;
