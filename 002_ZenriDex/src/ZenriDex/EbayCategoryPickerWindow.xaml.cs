@@ -68,7 +68,10 @@ namespace ZenriDex
                 // An unknown preselected id is ignored, and the dialog opens with nothing
                 // selected.
                 if (preselectedId.HasValue && _byId.ContainsKey(preselectedId.Value))
+                {
                     PreselectCategory(preselectedId.Value);
+                    SetSelection(_byId[preselectedId.Value]);
+                }
             }
             catch (Exception ex)
             {
