@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -108,14 +109,14 @@ namespace ZenriDex
                                 // A region may be an object with regionName or a bare string; an
                                 // object without regionName makes Value<string> throw, which
                                 // aborts the rest of the parse.
-                                string region = item["regionName"]?.Value<string>() ?? item.Value<string>();
+                                string region = (item as JObject)?["regionName"]?.Value<string>() ?? item.Value<string>();
                                 if (!string.IsNullOrEmpty(region)) details.IncludeRegions.Add(region);
                             }
 
                         if (excArr != null)
                             foreach (var item in excArr)
                             {
-                                string region = item["regionName"]?.Value<string>() ?? item.Value<string>();
+                                string region = (item as JObject)?["regionName"]?.Value<string>() ?? item.Value<string>();
                                 if (!string.IsNullOrEmpty(region)) details.ExcludeRegions.Add(region);
                             }
                     }
@@ -165,7 +166,7 @@ namespace ZenriDex
                     ["packageType"] = PackageType,
                     ["weight"] = new JObject
                     {
-                        ["value"] = totalLbs.ToString("F4"),
+                        ["value"] = totalLbs.ToString("F4", CultureInfo.InvariantCulture),
                         ["unit"] = "POUND"
                     },
                     ["dimensions"] = new JObject
@@ -190,8 +191,8 @@ namespace ZenriDex
                         ["shippingServiceCode"] = svc.ServiceCode,
                         ["sortOrder"] = svc.SortOrder,
                         ["freeShipping"] = svc.FreeShipping,
-                        ["shippingCost"] = new JObject { ["value"] = svc.ShippingCost.ToString("F2"), ["currency"] = "USD" },
-                        ["additionalShippingCost"] = new JObject { ["value"] = svc.AdditionalCost.ToString("F2"), ["currency"] = "USD" }
+                        ["shippingCost"] = new JObject { ["value"] = svc.ShippingCost.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" },
+                        ["additionalShippingCost"] = new JObject { ["value"] = svc.AdditionalCost.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" }
                     });
                 }
             }
@@ -208,7 +209,7 @@ namespace ZenriDex
                 };
                 // A zero or negative handling charge leaves the field out instead of sending 0.00.
                 if (DomesticHandlingCharge > 0)
-                    domOpt["handlingCost"] = new JObject { ["value"] = DomesticHandlingCharge.ToString("F2"), ["currency"] = "USD" };
+                    domOpt["handlingCost"] = new JObject { ["value"] = DomesticHandlingCharge.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" };
 
                 ((JArray)root["shippingOptions"]).Add(domOpt);
             }
@@ -226,8 +227,8 @@ namespace ZenriDex
                         {
                             ["shippingServiceCode"] = svc.ServiceCode,
                             ["sortOrder"] = svc.SortOrder,
-                            ["shippingCost"] = new JObject { ["value"] = svc.ShippingCost.ToString("F2"), ["currency"] = "USD" },
-                            ["additionalShippingCost"] = new JObject { ["value"] = svc.AdditionalCost.ToString("F2"), ["currency"] = "USD" }
+                            ["shippingCost"] = new JObject { ["value"] = svc.ShippingCost.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" },
+                            ["additionalShippingCost"] = new JObject { ["value"] = svc.AdditionalCost.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" }
                         });
                     }
                 }
@@ -243,7 +244,7 @@ namespace ZenriDex
                         ["shippingServices"] = intlSvcs
                     };
                     if (InternationalHandlingCharge > 0)
-                        intlOpt["handlingCost"] = new JObject { ["value"] = InternationalHandlingCharge.ToString("F2"), ["currency"] = "USD" };
+                        intlOpt["handlingCost"] = new JObject { ["value"] = InternationalHandlingCharge.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" };
 
                     // Regions are written as plain strings, even where they were read from objects
                     // with regionName.
