@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Dapper;
@@ -388,7 +389,7 @@ namespace ZenriDex
                 body["packageWeightAndSize"] = new JObject
                 {
                     ["packageType"] = d.PackageType,
-                    ["weight"] = new JObject { ["value"] = totalWeightLbs.ToString("F4"), ["unit"] = "POUND" },
+                    ["weight"] = new JObject { ["value"] = totalWeightLbs.ToString("F4", CultureInfo.InvariantCulture), ["unit"] = "POUND" },
                     ["dimensions"] = new JObject
                     {
                         ["length"] = d.DimLength, ["width"] = d.DimWidth,
@@ -409,8 +410,8 @@ namespace ZenriDex
                     ["shippingServiceCode"] = svc.ServiceCode,
                     ["sortOrder"] = svc.SortOrder,
                     ["freeShipping"] = svc.FreeShipping,
-                    ["shippingCost"] = new JObject { ["value"] = (svc.ShippingCost).ToString("F2"), ["currency"] = "USD" },
-                    ["additionalShippingCost"] = new JObject { ["value"] = (svc.AdditionalCost).ToString("F2"), ["currency"] = "USD" }
+                    ["shippingCost"] = new JObject { ["value"] = (svc.ShippingCost).ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" },
+                    ["additionalShippingCost"] = new JObject { ["value"] = (svc.AdditionalCost).ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" }
                 });
             }
             if (domesticServices.Count > 0)
@@ -424,7 +425,7 @@ namespace ZenriDex
                 // The handling cost is added only when it is positive. A zero or negative charge
                 // leaves the field out.
                 if (d.DomesticHandlingCharge > 0)
-                    domesticOption["handlingCost"] = new JObject { ["value"] = d.DomesticHandlingCharge.ToString("F2"), ["currency"] = "USD" };
+                    domesticOption["handlingCost"] = new JObject { ["value"] = d.DomesticHandlingCharge.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" };
                 optionsArray.Add(domesticOption);
             }
 
@@ -439,8 +440,8 @@ namespace ZenriDex
                     {
                         ["shippingServiceCode"] = svc.ServiceCode,
                         ["sortOrder"] = svc.SortOrder,
-                        ["shippingCost"] = new JObject { ["value"] = (svc.ShippingCost).ToString("F2"), ["currency"] = "USD" },
-                        ["additionalShippingCost"] = new JObject { ["value"] = (svc.AdditionalCost).ToString("F2"), ["currency"] = "USD" },
+                        ["shippingCost"] = new JObject { ["value"] = (svc.ShippingCost).ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" },
+                        ["additionalShippingCost"] = new JObject { ["value"] = (svc.AdditionalCost).ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" },
                         ["shipToLocations"] = new JObject
                         {
                             ["regionIncluded"] = new JArray { new JObject { ["regionName"] = "Worldwide" } }
@@ -456,14 +457,14 @@ namespace ZenriDex
                         ["shippingServices"] = intlServices
                     };
                     if (d.InternationalHandlingCharge > 0)
-                        intlOption["handlingCost"] = new JObject { ["value"] = d.InternationalHandlingCharge.ToString("F2"), ["currency"] = "USD" };
+                        intlOption["handlingCost"] = new JObject { ["value"] = d.InternationalHandlingCharge.ToString("F2", CultureInfo.InvariantCulture), ["currency"] = "USD" };
                     // When either region list is non-empty, it sets the option-level ship-to
                     // locations. Each service still carries its own Worldwide region.
                     if ((d.IncludeRegions?.Count > 0) || (d.ExcludeRegions?.Count > 0))
                         intlOption["shipToLocations"] = new JObject
                         {
-                            ["regionIncluded"] = JArray.FromObject(d.IncludeRegions ?? new List<string>()),
-                            ["regionExcluded"] = JArray.FromObject(d.ExcludeRegions ?? new List<string>())
+                            ["regionIncluded"] = RegionArray(d.IncludeRegions),
+                            ["regionExcluded"] = RegionArray(d.ExcludeRegions)
                         };
                     optionsArray.Add(intlOption);
                 }
@@ -471,6 +472,15 @@ namespace ZenriDex
 
             body["shippingOptions"] = optionsArray;
             return body.ToString(Formatting.None);
+        }
+
+        private static JArray RegionArray(IEnumerable<string> regions)
+        {
+            var arr = new JArray();
+            if (regions == null) return arr;
+            foreach (var r in regions)
+                arr.Add(new JObject { ["regionName"] = r });
+            return arr;
         }
 
         /// <summary>
