@@ -576,15 +576,16 @@ namespace ZenriDex
             try
             {
                 var svc = new Calrator.Services.EbayTradingService(AppSettings.ConnectionString, _currentAccountContext);
-                var ok = await svc.ReviseItemFullAsync(_currentlyEditing, new List<string>());
+                var listing = _currentlyEditing;
+                var ok = await svc.ReviseItemFullAsync(listing, new List<string>());
                 if (ok)
                 {
                     // Marked synced both in memory and in the repository, and only when the
                     // service reports success.
-                    _currentlyEditing.IsSynced = true;
-                    ClearUnsyncedRowStyle(_currentlyEditing);
-                    await _listingRepo!.SetSyncedAsync(new[] { _currentlyEditing.ListingId }, true);
-                    var title = _currentlyEditing.Title;
+                    listing.IsSynced = true;
+                    ClearUnsyncedRowStyle(listing);
+                    await _listingRepo!.SetSyncedAsync(new[] { listing.ListingId }, true);
+                    var title = listing.Title;
                     ShowToast("✅", $"Revised on eBay: {title}",
                         "#166534", "#F0FDF4", "#DCFCE7", autoDismiss: true);
                     lblStatus.Text = string.Empty;
