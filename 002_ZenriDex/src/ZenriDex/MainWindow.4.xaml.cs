@@ -385,7 +385,7 @@ namespace ZenriDex
 
         public async Task OnCategoryChangedAsync(long categoryId)
         {
-            var svc = new CategoryFeaturesService(AppSettings.ConnectionString, new EbayAccountContext(_currentUserId, _currentUserId));
+            var svc = new CategoryFeaturesService(AppSettings.ConnectionString, _currentAccountContext);
 
             // Debounce: OnPropertyChanged and Loaded both fire with the same categoryId
             // during listing load. Skip the second call if we just handled this category.
@@ -442,8 +442,16 @@ namespace ZenriDex
         public async void OnItemSpecificsTabSelected()
         {
             if (_lastLoadedCategoryId == null) return;
-            var svc = new CategoryFeaturesService(AppSettings.ConnectionString, new EbayAccountContext(_currentUserId, _currentUserId));
-            await LoadSpecificsForCategoryAsync(_lastLoadedCategoryId.Value, svc, forceRefresh: false);
+            try
+            {
+                var svc = new CategoryFeaturesService(AppSettings.ConnectionString, _currentAccountContext);
+                await LoadSpecificsForCategoryAsync(_lastLoadedCategoryId.Value, svc, forceRefresh: false);
+            }
+            catch (Exception ex)
+            {
+                SetSpecificsStatus("Error loading item specifics: " + ex.Message.Split('\n')[0], true);
+                if (RefreshSpecificsButton != null) RefreshSpecificsButton.IsEnabled = true;
+            }
         }
 
         private bool IsItemSpecificsTabSelected()
@@ -507,7 +515,7 @@ namespace ZenriDex
             // Clearing the last category makes the next OnCategoryChangedAsync do a full reload
             // instead of the quick rebuild.
             _lastLoadedCategoryId = null;
-            var svc = new CategoryFeaturesService(AppSettings.ConnectionString, new EbayAccountContext(_currentUserId, _currentUserId));
+            var svc = new CategoryFeaturesService(AppSettings.ConnectionString, _currentAccountContext);
             await LoadSpecificsForCategoryAsync(catId, svc, forceRefresh: true);
         }
 
