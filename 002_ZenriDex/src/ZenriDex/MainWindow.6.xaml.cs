@@ -50,8 +50,11 @@ namespace ZenriDex
         }
 
 
+        private int _photoSlotsVersion;
+
         private async void BuildPhotoSlots(ListingRow? listing)
         {
+            int version = ++_photoSlotsVersion;
             // Clear existing slots from the UniformGrid container
             photoPanel.Children.Clear();
 
@@ -74,6 +77,7 @@ namespace ZenriDex
                     }
                 }
                 catch { }
+                if (version != _photoSlotsVersion) return;
             }
 
             // 2 rows by 12 columns gives 24 cells; slots beyond PicTabSlotCount are not created,
@@ -391,7 +395,7 @@ namespace ZenriDex
             var miRemove = new System.Windows.Controls.MenuItem { Header = "Remove Photo" };
             miRemove.Click += async (s, e) =>
             {
-                if (listing == null || index >= listing.Pictures.Count) return;
+                if (listing == null || listing.Pictures == null || index >= listing.Pictures.Count) return;
                 // Removal is ignored when the picture has neither a local path nor a remote URL.
                 if (string.IsNullOrEmpty(listing.Pictures[index].LocalPath)
                     && string.IsNullOrEmpty(listing.Pictures[index].EbayUrl)) return;
@@ -409,7 +413,7 @@ namespace ZenriDex
             var miClear = new System.Windows.Controls.MenuItem { Header = "Remove All Photos" };
             miClear.Click += async (s, e) =>
             {
-                if (listing == null) return;
+                if (listing == null || listing.Pictures == null) return;
                 // Already-deleted pictures are excluded, so clicking again with nothing active
                 // does nothing.
                 var active = listing.Pictures.Where(p => !p.DeletedFlag).ToList();
