@@ -633,14 +633,16 @@ namespace ZenriDex
                 // written-back copy reaches the window manager.
                 var mmi = (MINMAXINFO)Marshal.PtrToStructure(lParam, typeof(MINMAXINFO));
                 var workArea = SystemParameters.WorkArea;
+                // WorkArea is in device-independent units; MINMAXINFO expects device pixels.
+                var toDevice = HwndSource.FromHwnd(hwnd)?.CompositionTarget?.TransformToDevice ?? System.Windows.Media.Matrix.Identity;
                 // These are the maximized position and size. The track size below also caps manual
                 // resizing at the work-area size.
                 mmi.ptMaxPosition.x = 0;
                 mmi.ptMaxPosition.y = 0;
-                mmi.ptMaxSize.x = (int)workArea.Width;
-                mmi.ptMaxSize.y = (int)workArea.Height;
-                mmi.ptMaxTrackSize.x = (int)workArea.Width;
-                mmi.ptMaxTrackSize.y = (int)workArea.Height;
+                mmi.ptMaxSize.x = (int)(workArea.Width * toDevice.M11);
+                mmi.ptMaxSize.y = (int)(workArea.Height * toDevice.M22);
+                mmi.ptMaxTrackSize.x = (int)(workArea.Width * toDevice.M11);
+                mmi.ptMaxTrackSize.y = (int)(workArea.Height * toDevice.M22);
                 Marshal.StructureToPtr(mmi, lParam, true);
                 handled = true;
             }
