@@ -213,7 +213,11 @@ namespace ZenriDex
             await PushEditorToModel(listing);
 
             // Save locally first so edits aren't lost even if the eBay push fails
+            listing.IsDirty = true;
             await AutoSaveAsync(listing);
+            // AutoSaveAsync clears IsDirty only on success; a failed save has already been reported.
+            if (listing.IsDirty)
+                return;
 
             // The local save has already run, so an unlisted item still keeps its edits before
             // this early return.
