@@ -583,13 +583,21 @@ namespace ZenriDex
         // GRID SELECTION
         // ─────────────────────────────────────────────────────────────────────────────
 
+        private SelectionChangedEventArgs _pendingSelectionArgs;
+
         private async void OnGridSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // This handler awaits, so a selection change raised during its own awaits would
-            // otherwise re-enter and run a second save and load at the same time.
-            if (_isProcessingSelection) return;
             // Resetting ItemsSource raises SelectionChanged; ignore those events while the grid is refreshing.
             if (_isRefreshing) return;
+            // This handler awaits, so a selection change raised during its own awaits would
+            // otherwise re-enter and run a second save and load at the same time; it is kept and
+            // processed once the current run finishes.
+            if (_isProcessingSelection)
+            {
+                _pendingSelectionArgs = e;
+                _editorLoadCts?.Cancel();
+                return;
+            }
             _isProcessingSelection = true;
 
             try
@@ -623,13 +631,23 @@ namespace ZenriDex
                         await PushEditorToModel(itemToSave);
                         await AutoSaveAsync(itemToSave);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
                         _hasEditorChanges = true;
+                        lblStatus.Text = "Auto-save failed: " + ex.Message;
+                        ListingRow failedRow = _currentListing.FirstOrDefault(r => r.ListingId == itemToSave.ListingId);
+                        _isRefreshing = true;
+                        try
+                        {
+                            listingGrid.SelectedItems.Clear();
+                            if (failedRow != null) listingGrid.SelectedItems.Add(failedRow);
+                        }
+                        finally { _isRefreshing = false; }
+                        return;
                     }
 
                     // If the save triggered a grid refresh, restore the selection
-                    if (!isMultiKey && newItems.Count == 1)
+                    if (!isMultiKey && newItems.Count == 1 && _pendingSelectionArgs == null)
                     {
                         listingGrid.SelectedItems.Clear();
                         listingGrid.SelectedItems.Add(newItems[0]);
@@ -689,6 +707,9 @@ namespace ZenriDex
                 // Runs even on early exits after the flag was set, so button states always follow
                 // the final selection.
                 UpdateEbayButtonStates();
+                SelectionChangedEventArgs pending = _pendingSelectionArgs;
+                _pendingSelectionArgs = null;
+                if (pending != null) OnGridSelectionChanged(sender, pending);
             }
         }
 
