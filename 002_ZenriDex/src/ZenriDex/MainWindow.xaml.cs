@@ -313,9 +313,12 @@ namespace ZenriDex
             // Each slot holds only one of the two fields, so a picture is dropped only when both
             // its local path and its web address are blank; clearing one view keeps the entry
             // while the other view still has a value.
-            pictures.RemoveAll(p => string.IsNullOrEmpty(p.LocalPath) && string.IsNullOrEmpty(p.EbayUrl));
+            int removed = pictures.RemoveAll(p => string.IsNullOrEmpty(p.LocalPath) && string.IsNullOrEmpty(p.EbayUrl));
             _currentlyEditing.Pictures = pictures;
             _hasEditorChanges = true;
+            // Rows are rebuilt when entries were dropped so each box again matches its picture.
+            if (removed > 0)
+                RefreshPicTab();
         }
 
         #endregion
