@@ -70,7 +70,7 @@ namespace ZenriDex
             // When a remote server name is typed, automatically switch to SQL auth.
             string server = cmbServer.Text?.Trim() ?? "";
             bool isRemote = IsRemoteServer(server);
-            if (isRemote)
+            if (isRemote && rbSql.IsChecked != true)
             {
                 rbSql.IsChecked = true;
                 // Pre-fill default SQL credentials for convenience.
