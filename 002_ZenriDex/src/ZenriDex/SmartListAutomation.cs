@@ -270,7 +270,7 @@ namespace ZenriDex
                 ["contents"]=new JArray(new JObject{["parts"]=content}),
                 ["generationConfig"]=new JObject
                 {
-                    ["maxOutputTokens"]=850,
+                    ["maxOutputTokens"]=8192,
                     ["response_mime_type"]="application/json",
                     ["response_schema"]=schema
                 }

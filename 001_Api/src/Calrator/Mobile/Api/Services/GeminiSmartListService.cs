@@ -108,7 +108,7 @@ public sealed class GeminiSmartListService
             ["contents"] = new JsonArray(new JsonObject { ["parts"] = parts }),
             ["generationConfig"] = new JsonObject
             {
-                ["maxOutputTokens"] = 850,
+                ["maxOutputTokens"] = 8192,
                 ["response_mime_type"] = "application/json",
                 ["response_schema"] = responseSchema
             }
