@@ -45,5 +45,17 @@ namespace ZenriDex.Tests
             Assert.Equal("1986 JUNE 3 LIFE MAGAZINE - MARILYN COVER - AB 12", listing.Title);
             Assert.Equal("<p>Life magazine, June 3, 1986. Complete.</p><p><br></p><p>Light wear &amp; a small tear</p>", listing.Description);
         }
+
+        [Fact]
+        public void EditedTitleOfARowWithoutAYearStillFollowsLaterFieldChanges()
+        {
+            var row = MagazineRow();
+            row.Year = "";
+            row.GeneratedTitle = "JUNE 3 LIFE MAGAZINE - MARILYN COVER - AB 12 SIGNED";
+            row.Year = "1986";
+            row.LabelNumber = "13";
+
+            Assert.Equal("1986 JUNE 3 LIFE MAGAZINE - MARILYN COVER - AB 13 SIGNED", QuickListListing.ToListing(row).Title);
+        }
     }
 }

@@ -397,8 +397,12 @@ namespace ZenriDex
                 if (string.Equals(edited, rendered, StringComparison.Ordinal))
                     return;
 
-                // Titles use the same rendered-edit mapping as descriptions.
-                _titleOverrideTemplate = ApplyRenderedDescriptionEdit(template, rendered, edited);
+                // Titles use the same rendered-edit mapping as descriptions, on the untrimmed text so
+                // offsets line up with the template segments.
+                string full = string.IsNullOrWhiteSpace(template) ? "" : FillTokens(template).ToUpperInvariant();
+                int lead = full.Length - full.TrimStart().Length;
+                int trail = full.TrimStart().Length - full.Trim().Length;
+                _titleOverrideTemplate = ApplyRenderedDescriptionEdit(template, full, full.Substring(0, lead) + edited + full.Substring(full.Length - trail));
                 _titleManuallyEdited = true;
                 Changed("GeneratedTitle");
             }
@@ -769,6 +773,11 @@ namespace ZenriDex
 
             if (property.PropertyType == typeof(long?))
             {
+                if (string.IsNullOrWhiteSpace(value?.ToString()))
+                {
+                    property.SetValue(this, null);
+                    return;
+                }
                 if (long.TryParse(value?.ToString(), out long converted))
                 {
                     property.SetValue(this, converted);
@@ -785,6 +794,11 @@ namespace ZenriDex
             }
             else if (property.PropertyType == typeof(int?))
             {
+                if (string.IsNullOrWhiteSpace(value?.ToString()))
+                {
+                    property.SetValue(this, null);
+                    return;
+                }
                 if (int.TryParse(value?.ToString(), out int converted))
                 {
                     property.SetValue(this, converted);
