@@ -1,5 +1,5 @@
 // Stand-in for Google's Gemini API (generateContent), used in place of
-// https://generativelanguage.googleapis.com when running and testing 001_Api here.
+// https://generativelanguage.googleapis.com when running and testing Calrator.Mobile.Api here.
 // It cannot see into photos: it builds its answer from the request it got (the seller hint and
 // style rules in the text part, the number and MIME types of the inline_data parts).
 using System.Text.Json;
