@@ -416,8 +416,8 @@ namespace Calrator.Services
                 foreach (var li in lineItems)
                 {
                     var legId = li["legacyItemId"]?.Value<string>() ?? "";
-                    var ttl = li["title"]?.Value<string>() ?? "";
-                    var key = !string.IsNullOrEmpty(legId) ? legId : ttl;
+                    var title = li["title"]?.Value<string>() ?? "";
+                    var key = !string.IsNullOrEmpty(legId) ? legId : title;
                     // An entry with neither legacyItemId nor title gets a key from the current
                     // merged count. Each such entry therefore stays its own row and is never
                     // folded into another one.

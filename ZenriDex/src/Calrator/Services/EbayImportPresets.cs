@@ -102,10 +102,10 @@ namespace Calrator.Services
             // Validate database connection
             try
             {
-                var conn = builder.ToString().Split('=')[1];
+                var connectionString = builder.ToString().Split('=')[1];
                 // The connection is opened only as a probe and is closed and disposed when the
                 // using block ends, whether or not the open succeeds.
-                using (var connection = new System.Data.SqlClient.SqlConnection(conn))
+                using (var connection = new System.Data.SqlClient.SqlConnection(connectionString))
                 {
                     connection.Open();
                     result.IsConnectionValid = true;

@@ -252,8 +252,7 @@ namespace Calrator.Services
                 listingDescription = listing.Description ?? ""
             };
 
-            var response = await SendAsync(HttpMethod.Post, $"{BaseUrl}/offer", body);
-            var responseJson = response;
+            var responseJson = await SendAsync(HttpMethod.Post, $"{BaseUrl}/offer", body);
             var json = JObject.Parse(responseJson);
             var offerId = json["offerId"]?.Value<string>();
 

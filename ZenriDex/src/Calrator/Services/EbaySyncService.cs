@@ -761,43 +761,43 @@ namespace Calrator.Services
                 !string.Equals(localStatus, "Active", StringComparison.OrdinalIgnoreCase))
                 return null; // already moved out of Active
 
-            bool hidden = false;
+            bool hasVisibleChange = false;
             if (!string.IsNullOrWhiteSpace(evt.Title) &&
                 !string.Equals(local.Title ?? "", evt.Title, StringComparison.Ordinal))
-                hidden = true;
+                hasVisibleChange = true;
 
             var localListingType = NormalizeListingType(local.ListingType);
             var remoteListingType = NormalizeListingType(evt.ListingType);
             if (!string.IsNullOrWhiteSpace(remoteListingType) &&
                 !string.Equals(localListingType ?? "", remoteListingType, StringComparison.OrdinalIgnoreCase))
-                hidden = true;
+                hasVisibleChange = true;
 
             // Prices within 0.0001 are treated as equal, so rounding differences in decimals do
             // not count as a change.
             if (evt.Price.HasValue && Math.Abs(local.Price - evt.Price.Value) > 0.0001m)
-                hidden = true;
+                hasVisibleChange = true;
 
             if (evt.QuantityAvailable.HasValue &&
                 (!local.Quantity.HasValue || local.Quantity.Value != evt.QuantityAvailable.Value))
-                hidden = true;
+                hasVisibleChange = true;
 
             if (!string.IsNullOrWhiteSpace(localStatus) &&
                 !string.Equals(local.Status ?? "", localStatus, StringComparison.OrdinalIgnoreCase))
-                hidden = true;
+                hasVisibleChange = true;
 
             if (RemoteIdDiffers(local.ShippingPolicyId, evt.ShippingPolicyId) ||
                 RemoteIdDiffers(local.PaymentPolicyId, evt.PaymentPolicyId) ||
                 RemoteIdDiffers(local.ReturnPolicyId, evt.ReturnPolicyId))
-                hidden = true;
+                hasVisibleChange = true;
 
             if (evt.BestOfferEnabled.HasValue &&
                 local.BestOfferEnabled != evt.BestOfferEnabled.Value)
-                hidden = true;
+                hasVisibleChange = true;
 
             // When at least one visible field differs, the event explains itself and no refresh is
             // needed. An event that matches the local row in every field is queued as a
             // hidden-field change.
-            return hidden ? null : "ambiguous-event-hidden-field-change";
+            return hasVisibleChange ? null : "ambiguous-event-hidden-field-change";
         }
 
         /// <summary>
@@ -1037,7 +1037,7 @@ namespace Calrator.Services
                 EbayItemId = item.EbayItemId,
                 Title = item.Title,
                 Description = item.Description,
-                Price = (decimal)item.Price,
+                Price = item.Price,
                 Quantity = item.QuantityAvailable,
                 EbayCategoryId = item.PrimaryCategoryId,
                 EbayCategoryName = item.PrimaryCategoryName,

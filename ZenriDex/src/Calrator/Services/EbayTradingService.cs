@@ -273,7 +273,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
 
             request.Headers.Add("X-EBAY-API-COMPATIBILITY-LEVEL", "1119");
             request.Headers.Add("X-EBAY-API-CALL-NAME",           "UploadSiteHostedPictures");
-            request.Headers.Add("X-EBAY-API-SITEID",              "0");
+            request.Headers.Add("X-EBAY-API-SITEID",              EbayConstants.SiteID);
             request.Headers.Add("X-EBAY-API-APP-NAME",            EbayConstants.AppID);
             request.Headers.Add("X-EBAY-API-DEV-NAME",            EbayConstants.DevID);
             request.Headers.Add("X-EBAY-API-CERT-NAME",           EbayConstants.CertId);
@@ -414,7 +414,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
 
             // 3. SUBMIT AND HANDLE CONDITION ERROR FALLBACK
             string response = await CallTradingApiAsync("AddItem", xml, token, true);
-            XNamespace ns = (XNamespace)"urn:ebay:apis:eBLBaseComponents";
+            XNamespace ns = "urn:ebay:apis:eBLBaseComponents";
             var doc = XDocument.Parse(response);
 
             if (IsConditionNotApplicableError(doc, ns))
@@ -565,7 +565,7 @@ $@"    <SellerProfiles>
 
             // 3. AUTO RETRY ON CONDITION ERROR
             string responseXml = await CallTradingApiAsync("ReviseFixedPriceItem", xml, token, true);
-            XNamespace ns = (XNamespace)"urn:ebay:apis:eBLBaseComponents";
+            XNamespace ns = "urn:ebay:apis:eBLBaseComponents";
             var doc = XDocument.Parse(responseXml);
 
             if (IsConditionNotApplicableError(doc, ns))
@@ -649,8 +649,7 @@ $@"    <SellerProfiles>
 
             // For any other error type, double-check whether the item is actually gone.
             // If so, treat as success (e.g., temporary state mismatch or throttling).
-            bool actuallyEnded = await VerifyItemEndedAsync(ebayItemId);
-            return actuallyEnded;
+            return await VerifyItemEndedAsync(ebayItemId);
         }
 
         private async Task<bool> VerifyItemEndedAsync(string ebayItemId)
@@ -1102,12 +1101,11 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
         {
             string token = await _tokenService.GetAccessTokenAsync();
             xmlBody = xmlBody.Replace("__TOKEN_INJECTED_BY_TRADING_SERVICE__", token);
-            string response = await CallTradingApiAsync(callName, xmlBody, token);
-            return response;
+            return await CallTradingApiAsync(callName, xmlBody, token);
         }
 
         // =========================================================
-        // GET ITEM BY ID (POINT FIX — finds item even if it has 0 qty)
+        // GET ITEM BY ID (finds item even if it has 0 qty)
         // =========================================================
         public async Task<EbayItem> GetItemByIdAsync(
             string ebayItemId,
@@ -1359,7 +1357,7 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
 
             request.Headers.Add("X-EBAY-API-COMPATIBILITY-LEVEL", "1119");
             request.Headers.Add("X-EBAY-API-CALL-NAME",           callName);
-            request.Headers.Add("X-EBAY-API-SITEID",              "0");
+            request.Headers.Add("X-EBAY-API-SITEID",              EbayConstants.SiteID);
             request.Headers.Add("X-EBAY-API-APP-NAME",            EbayConstants.AppID);
             request.Headers.Add("X-EBAY-API-DEV-NAME",            EbayConstants.DevID);
             request.Headers.Add("X-EBAY-API-CERT-NAME",           EbayConstants.CertId);
@@ -1520,14 +1518,14 @@ $@"<?xml version=""1.0"" encoding=""utf-8""?>
 
             // Attach business policies if present (local value 0 = unset).
             // eBay fields are strings.
-            long lsp = listing.ShippingPolicyId ?? 0;
-            if (lsp > 0) offerPayload["fulfillmentPolicyId"] = lsp.ToString();
+            long shippingPolicyId = listing.ShippingPolicyId ?? 0;
+            if (shippingPolicyId > 0) offerPayload["fulfillmentPolicyId"] = shippingPolicyId.ToString();
 
-            long lrp = listing.ReturnPolicyId ?? 0;
-            if (lrp > 0) offerPayload["returnPolicyId"] = lrp.ToString();
+            long returnPolicyId = listing.ReturnPolicyId ?? 0;
+            if (returnPolicyId > 0) offerPayload["returnPolicyId"] = returnPolicyId.ToString();
 
-            long lpp = listing.PaymentPolicyId ?? 0;
-            if (lpp > 0) offerPayload["paymentPolicyId"] = lpp.ToString();
+            long paymentPolicyId = listing.PaymentPolicyId ?? 0;
+            if (paymentPolicyId > 0) offerPayload["paymentPolicyId"] = paymentPolicyId.ToString();
 
             using var offerReq = new HttpRequestMessage(HttpMethod.Post, "https://api.ebay.com/sell/inventory/v1/offer")
             {

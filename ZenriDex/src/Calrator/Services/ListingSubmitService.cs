@@ -333,8 +333,7 @@ namespace Calrator.Services
 
                 await Task.Run(() => File.WriteAllBytes(tempPath, bytes));
 
-                var rehostedUrl = await _trading.UploadPictureAsync(tempPath);
-                return rehostedUrl;
+                return await _trading.UploadPictureAsync(tempPath);
             }
             catch (Exception ex)
             {
