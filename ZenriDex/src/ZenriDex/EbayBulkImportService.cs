@@ -166,11 +166,10 @@ namespace ZenriDex
                         string token = await _tokenService.GetAccessTokenAsync();
                         if (string.IsNullOrWhiteSpace(token))
                             throw new InvalidOperationException($"GetSellerList retry for page {page}: eBay access token is null or empty.");
-                        string retryXml = await CallTradingApiAsync(
+                        return await CallTradingApiAsync(
                             "GetSellerList",
                             BuildGetSellerListXml(token, page),
                             token);
-                        return retryXml;
                     }, "GetSellerList", ct);
 
                     // A page that still fails aborts the whole pass, which stops the run before
@@ -225,19 +224,19 @@ namespace ZenriDex
 
                     // For a known item, the row carries the stored ListingId and is counted as
                     // updated. The MERGE still matches on EbayItemId, UserID and AccountID.
-                    if (existing.TryGetValue(ebayItemId, out var ex))
+                    if (existing.TryGetValue(ebayItemId, out var existingItem))
                     {
                         var updateRow = MapToListingRow(item, ns);
-                        updateRow.ListingId = ex.ListingId;
+                        updateRow.ListingId = existingItem.ListingId;
                         batch.Add(updateRow);
 
                         if (pics?.Count > 0)
-                            photosToSave[$"{ebayItemId}|existing|{ex.ListingId}"] = pics;
+                            photosToSave[$"{ebayItemId}|existing|{existingItem.ListingId}"] = pics;
                         // Queued for Pass 2 only when the stored listing has no description and
                         // this response brought none, because otherwise the MERGE would fill it
                         // in.
-                        if (ex.NeedsDesc && string.IsNullOrEmpty(updateRow.Description))
-                            toCheckpoint.Add((ebayItemId, ex.ListingId));
+                        if (existingItem.NeedsDesc && string.IsNullOrEmpty(updateRow.Description))
+                            toCheckpoint.Add((ebayItemId, existingItem.ListingId));
                         totalUpdated++;
                     }
                     else
@@ -317,11 +316,10 @@ namespace ZenriDex
                             if (string.IsNullOrWhiteSpace(token))
                                 throw new InvalidOperationException($"GetItem for {ebayItemId} aborted: eBay access token is null or empty.");
                             string getItemXml = BuildGetItemXml(token, ebayItemId);
-                            var response = await CallTradingApiAsync(
+                            return await CallTradingApiAsync(
                                 "GetItem",
                                 getItemXml,
                                 token);
-                            return response;
                         }, "GetItem", ct);
 
                         // A failure after retries skips only this item. Its checkpoint row stays
@@ -357,7 +355,7 @@ namespace ZenriDex
         }
 
         // ==============================================================
-        // SECTION 07: RATE LIMITING + RETRY
+        // RATE LIMITING + RETRY
         // ==============================================================
         private async Task<string> CallTradingApiAsync(
             string callName,
@@ -387,7 +385,7 @@ namespace ZenriDex
             // cert credentials go in headers, and the token goes in the request body.
             request.Headers.Add("X-EBAY-API-COMPATIBILITY-LEVEL", "1119");
             request.Headers.Add("X-EBAY-API-CALL-NAME", callName);
-            request.Headers.Add("X-EBAY-API-SITEID", "0");
+            request.Headers.Add("X-EBAY-API-SITEID", EbayConstants.SiteID);
             request.Headers.Add("X-EBAY-API-APP-NAME", EbayConstants.AppID);
             request.Headers.Add("X-EBAY-API-DEV-NAME", EbayConstants.DevID);
             request.Headers.Add("X-EBAY-API-CERT-NAME", EbayConstants.CertId);
@@ -519,7 +517,7 @@ namespace ZenriDex
         }
 
         // ==============================================================
-        // SECTION 09-12: DATA MAPPING + DATABASE SAVE
+        // DATA MAPPING + DATABASE SAVE
         // ==============================================================
         private ImportListingRow MapToListingRow(XElement item, XNamespace ns)
         {
@@ -550,7 +548,7 @@ namespace ZenriDex
             // price, then on the start price.
             var currentPriceElement = sellingStatus?.Element(ns + "CurrentPrice") ?? item.Element(ns + "CurrentPrice");
             var startPriceElement = item.Element(ns + "StartPrice");
-            var row = new ImportListingRow
+            return new ImportListingRow
             {
                 EbayItemId = item.Element(ns + "ItemID")?.Value,
                 Sku = item.Element(ns + "SKU")?.Value,
@@ -619,7 +617,6 @@ namespace ZenriDex
                 UpdatedAt = DateTime.Now,
                 NeedsDesc = string.IsNullOrEmpty(description)
             };
-            return row;
         }
 
         private static string GetCurrencyCode(XElement element)
@@ -952,7 +949,7 @@ namespace ZenriDex
         }
 
         // ==============================================================
-        // SECTION 08: API BUILDERS
+        // API BUILDERS
         // ==============================================================
         private string BuildGetSellerListXml(string token, int page)
         {
