@@ -548,13 +548,12 @@ namespace ZenriDex
                     if (i > 0) sb.Append(",");
                     sb.Append($"(@cid{i},@nm{i},@req{i},@ft{i},@min{i},@mx{i})");
                     var s      = batch[i];
-                    int maxVal = s.MaxValues == int.MaxValue ? int.MaxValue : s.MaxValues;
                     cmd.Parameters.AddWithValue($"@cid{i}", s.CategoryId);
                     cmd.Parameters.AddWithValue($"@nm{i}",  s.Name       ?? "");
                     cmd.Parameters.AddWithValue($"@req{i}", s.Required);
                     cmd.Parameters.AddWithValue($"@ft{i}",  s.IsFreeText);
                     cmd.Parameters.AddWithValue($"@min{i}", s.MinValues);
-                    cmd.Parameters.AddWithValue($"@mx{i}",  maxVal);
+                    cmd.Parameters.AddWithValue($"@mx{i}",  s.MaxValues);
                 }
                 cmd.CommandText = sb.ToString();
                 await cmd.ExecuteNonQueryAsync();

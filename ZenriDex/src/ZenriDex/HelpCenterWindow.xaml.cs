@@ -270,7 +270,7 @@ namespace ZenriDex
         /// </summary>
         private TextBlock NewText(string text, double size = 13, FontWeight? weight = null, Brush foreground = null)
         {
-            var block = new TextBlock
+            return new TextBlock
             {
                 Text = text,
                 FontSize = size,
@@ -279,7 +279,6 @@ namespace ZenriDex
                 TextWrapping = TextWrapping.Wrap,
                 LineHeight = size + 7
             };
-            return block;
         }
 
         private void AddHeading(string text)

@@ -1037,12 +1037,10 @@ namespace ZenriDex
         {
             bool isCalc = _domCostType == "CALCULATED";
             bool isFree = _domCostType == "FREE";
-            // The name covers both cases: the read-only style when calculated, and the normal
-            // style otherwise.
-            var disabledStyle = isCalc ? (Style)FindResource("DisabledTextBox") : (Style)FindResource("SmallTextBox");
+            var costBoxStyle = isCalc ? (Style)FindResource("DisabledTextBox") : (Style)FindResource("SmallTextBox");
             foreach (var tb in new[] { txtDomShipCost1, txtDomShipCost2, txtDomShipCost3 })
             {
-                tb.Style = disabledStyle;
+                tb.Style = costBoxStyle;
                 tb.IsReadOnly = isCalc;
                 // "calc" is placeholder text. It fails decimal parsing in ReadShippingEditor, so
                 // those costs are saved as 0.
@@ -1083,10 +1081,10 @@ namespace ZenriDex
                                _intlCostType,
                                new[] { "FLAT_RATE", "CALCULATED", "EBAY_INTL" });
             bool isCalc = _intlCostType == "CALCULATED";
-            var disabledStyle = isCalc ? (Style)FindResource("DisabledTextBox") : (Style)FindResource("SmallTextBox");
+            var costBoxStyle = isCalc ? (Style)FindResource("DisabledTextBox") : (Style)FindResource("SmallTextBox");
             foreach (var tb in new[] { txtIntlShipCost1, txtIntlShipCost2 })
             {
-                tb.Style = disabledStyle;
+                tb.Style = costBoxStyle;
                 tb.IsReadOnly = isCalc;
                 if (isCalc) tb.Text = "calc";
             }

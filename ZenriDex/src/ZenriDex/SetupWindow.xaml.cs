@@ -190,14 +190,13 @@ namespace ZenriDex
                 return results;
             });
 
-            var foundList = found;
             Dispatcher.Invoke(() =>
             {
                 // Clearing Items on an editable ComboBox can wipe its text, so the typed value is
                 // saved here and restored after the rebuild.
-                string? current2 = cmbServer.Text;
+                string? typedServer = cmbServer.Text;
                 cmbServer.Items.Clear();
-                foreach (var instance in foundList)
+                foreach (var instance in found)
                     cmbServer.Items.Add(instance);
 
                 string preferredInstance = AppSettings.GetInstallerPreferredSqlInstance();
@@ -208,21 +207,21 @@ namespace ZenriDex
                     if (!cmbServer.Items.Contains(fallback))
                         cmbServer.Items.Add(fallback);
 
-                cmbServer.Text = current2;
+                cmbServer.Text = typedServer;
 
                 // In client mode: if exactly one Calrator instance was found, pre-select it
-                if (clientMode && string.IsNullOrWhiteSpace(current2))
+                if (clientMode && string.IsNullOrWhiteSpace(typedServer))
                 {
                     // The instance is auto-selected only when exactly one match exists. With
                     // several matches the choice stays with the user.
-                    var remote = foundList.FindAll(r =>
+                    var calratorInstances = found.FindAll(r =>
                         r.EndsWith(@"\CALRATOR", StringComparison.OrdinalIgnoreCase));
-                    if (remote.Count == 1) cmbServer.Text = remote[0];
+                    if (calratorInstances.Count == 1) cmbServer.Text = calratorInstances[0];
                 }
 
                 if (!silent)
-                    SetStatus(foundList.Count > 0
-                        ? $"Found {foundList.Count} SQL Server instance(s). Select the Calrator server or enter it manually."
+                    SetStatus(found.Count > 0
+                        ? $"Found {found.Count} SQL Server instance(s). Select the Calrator server or enter it manually."
                         : clientMode
                             ? "No network SQL Server was discovered. Enter the main computer name manually, for example OFFICE-PC\\CALRATOR."
                             : "No instances auto-detected. Enter your server name manually.", false);

@@ -482,11 +482,11 @@ namespace ZenriDex
                     && changedOldEnd > segment.RenderedStart;
                 // A pure insertion strictly inside a token's rendered value also absorbs that
                 // token; an insertion exactly at its edge leaves the token intact.
-                bool insertionNextToToken = changedOldStart == changedOldEnd
+                bool insertionInsideToken = changedOldStart == changedOldEnd
                     && changedOldStart > segment.RenderedStart
                     && changedOldStart < segment.RenderedEnd;
 
-                if (overlapsChangedText || insertionNextToToken)
+                if (overlapsChangedText || insertionInsideToken)
                 {
                     expandedOldStart = Math.Min(expandedOldStart, segment.RenderedStart);
                     expandedOldEnd = Math.Max(expandedOldEnd, segment.RenderedEnd);
@@ -699,8 +699,8 @@ namespace ZenriDex
                 {
                     if (!segment.IsToken)
                     {
-                        int tokenOffset = Math.Max(0, Math.Min(segment.RenderedLength, renderedOffset - segment.RenderedStart));
-                        return segment.TemplateStart + tokenOffset;
+                        int literalOffset = Math.Max(0, Math.Min(segment.RenderedLength, renderedOffset - segment.RenderedStart));
+                        return segment.TemplateStart + literalOffset;
                     }
 
                     if (renderedOffset <= segment.RenderedStart)

@@ -34,7 +34,6 @@ using WpfSelectionChangedEventArgs = System.Windows.Controls.SelectionChangedEve
 using WpfSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WpfTextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using WpfThickness = System.Windows.Thickness;
-using WpfTimeSpan = System.TimeSpan;
 using WpfVisibility = System.Windows.Visibility;
 using WpfWindow = System.Windows.Window;
 using WpfWindowStartupLocation = System.Windows.WindowStartupLocation;
@@ -124,9 +123,8 @@ namespace ZenriDex.Controls
             IEnumerable<EbayUserAccount> preloaded = userAccounts as IEnumerable<EbayUserAccount>;
             // Uses the caller's account list when it is the right type. Otherwise the list is
             // loaded from the database, with user 1 as the default when no context is given.
-            List<EbayUserAccount> accounts = preloaded?.ToList()
+            _accounts = preloaded?.ToList()
                 ?? await EbayTokenService.GetAllAccountsAsync(connectionString, accountContext?.UserId ?? 1);
-            _accounts = accounts;
 
             // Assigning ItemsSource and SelectedItem raises SelectionChanged. The guard stops that
             // event from building a context from the combo item and starting a second refresh

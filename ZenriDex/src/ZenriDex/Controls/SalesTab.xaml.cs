@@ -1216,9 +1216,7 @@ namespace ZenriDex.Controls
 
         private async void OnSaveTrackingClick(object sender, RoutedEventArgs e)
         {
-            var selectedItem = dgSales.SelectedItem;
-
-            if (!(selectedItem is SalesOrderGroup group) || _repo == null) return;
+            if (!(dgSales.SelectedItem is SalesOrderGroup group) || _repo == null) return;
 
             string carrier = (cmbDetailCarrier?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
             string tracking = txtEditTracking?.Text?.Trim() ?? "";
