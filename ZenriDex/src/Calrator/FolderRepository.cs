@@ -168,10 +168,10 @@ namespace Calrator
         };
 
         /// <summary>
-        /// Despite the name, this runs on every call and upserts each system folder, so it also
-        /// rewrites edited system folders back to their defaults.
+        /// Runs on every call and upserts each system folder, so it also rewrites edited system
+        /// folders back to their defaults.
         /// </summary>
-        public void InsertDefaultFoldersIfEmpty()
+        public void UpsertDefaultFolders()
         {
             // Upserts each by name: inserts if no root folder with that name exists, otherwise refreshes stale SQL
             using var conn = new SqlConnection(_connectionString);

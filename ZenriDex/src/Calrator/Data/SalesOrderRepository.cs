@@ -522,8 +522,7 @@ namespace Calrator.Data {
                     cmd.Parameters.AddWithValue("@uid", _ctx.UserId);
                     cmd.Parameters.AddWithValue("@aid", _ctx.AccountId);
                     // This is the number of rows removed, and it is 0 when nothing was duplicated.
-                    int deleted = await cmd.ExecuteNonQueryAsync();
-                    return deleted;
+                    return await cmd.ExecuteNonQueryAsync();
                 }
             }
         }
