@@ -179,8 +179,8 @@ namespace ZenriDex
             var prevAccountId = _activeAccountContext?.AccountId ?? 0;
             // Restore order: the account active now, then LastAccountId, then LastUserId, then the
             // first account in the list.
-            var prevUserId    = AppSettings.LastAccountId;
-            var prevUserIdOnly = AppSettings.LastUserId;
+            var lastAccountId = AppSettings.LastAccountId;
+            var lastUserId    = AppSettings.LastUserId;
             EbayUserAccount selected = null;
 
             // First try: restore exact account by AccountId
@@ -194,7 +194,7 @@ namespace ZenriDex
             {
                 foreach (EbayUserAccount item in cmbAccount.Items)
                 {
-                    if (prevUserId > 0 && item.AccountId == prevUserId)
+                    if (lastAccountId > 0 && item.AccountId == lastAccountId)
                     { selected = item; break; }
                 }
             }
@@ -204,7 +204,7 @@ namespace ZenriDex
                 foreach (EbayUserAccount item in cmbAccount.Items)
                 {
                     // Unlike the two passes above, this match has no positive-id guard.
-                    if (item.UserId == prevUserIdOnly)
+                    if (item.UserId == lastUserId)
                     { selected = item; break; }
                 }
             }

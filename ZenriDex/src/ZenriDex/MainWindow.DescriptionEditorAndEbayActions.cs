@@ -506,8 +506,7 @@ namespace ZenriDex
         {
             // Without a loaded page there is no content to read, so "" is returned.
             if (!_descEditorReady) return "";
-            var result = await descEditor.CoreWebView2.ExecuteScriptAsync("getHtml();");
-            var html = result;
+            var html = await descEditor.CoreWebView2.ExecuteScriptAsync("getHtml();");
             if (!string.IsNullOrEmpty(html) && html.Length >= 2 && html[0] == '"')
             {
                 html = html.Substring(1, html.Length - 2);
@@ -585,8 +584,7 @@ namespace ZenriDex
                     listing.IsSynced = true;
                     ClearUnsyncedRowStyle(listing);
                     await _listingRepo!.SetSyncedAsync(new[] { listing.ListingId }, true);
-                    var title = listing.Title;
-                    ShowToast("✅", $"Revised on eBay: {title}",
+                    ShowToast("✅", $"Revised on eBay: {listing.Title}",
                         "#166534", "#F0FDF4", "#DCFCE7", autoDismiss: true);
                     lblStatus.Text = string.Empty;
                 }

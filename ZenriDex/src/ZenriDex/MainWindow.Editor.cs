@@ -106,7 +106,7 @@ namespace ZenriDex
             listing.Sku = string.IsNullOrWhiteSpace(txtSku.Text) ? null : txtSku.Text.Trim();
             // Unlike weight, blank or invalid dimensions clear the stored value to null instead of
             // keeping the old one.
-            listing.PackageLength = decimal.TryParse(txtDimLength.Text, out decimal dimDefaultLength) ? (decimal?)dimDefaultLength : null;
+            listing.PackageLength = decimal.TryParse(txtDimLength.Text, out decimal dimLength) ? (decimal?)dimLength : null;
             listing.PackageWidth  = decimal.TryParse(txtDimWidth.Text, out decimal dimWidth) ? (decimal?)dimWidth : null;
             listing.PackageHeight = decimal.TryParse(txtDimHeight.Text, out decimal dimHeight) ? (decimal?)dimHeight : null;
             listing.SellerNotes   = string.IsNullOrWhiteSpace(txtSellerNotes.Text) ? null : txtSellerNotes.Text.Trim();

@@ -45,7 +45,6 @@ namespace ZenriDex
                         System.Windows.Media.Color.FromRgb(0x1F, 0x29, 0x37))
                 };
 
-                FrameworkElement content;
                 if (folder.FolderName.Equals("Error", StringComparison.OrdinalIgnoreCase))
                 {
                     // The badge starts collapsed and is only shown by UpdateErrorBadgeAsync when
@@ -91,11 +90,9 @@ namespace ZenriDex
                         }
                     };
 
-                    content = outerBorder;
-
                     var errorItem = new TreeViewItem
                     {
-                        Header = content,
+                        Header = outerBorder,
                         Tag = folder,
                         Padding = new Thickness(2, 4, 2, 4),
                         HorizontalContentAlignment = System.Windows.HorizontalAlignment.Stretch
@@ -168,18 +165,18 @@ namespace ZenriDex
             // missing or hidden, the first root item is selected instead, and an empty tree
             // selects nothing.
             var lastFolder = AppSettings.LastFolderName;
-            TreeViewItem? firstItem = null;
+            TreeViewItem? itemToSelect = null;
             if (!string.IsNullOrEmpty(lastFolder))
             {
-                firstItem = FindFolderItemByName(lastFolder);
+                itemToSelect = FindFolderItemByName(lastFolder);
             }
-            if (firstItem == null && folderTree.Items.Count > 0)
+            if (itemToSelect == null && folderTree.Items.Count > 0)
             {
-                firstItem = folderTree.Items[0] as TreeViewItem;
+                itemToSelect = folderTree.Items[0] as TreeViewItem;
             }
-            if (firstItem != null)
+            if (itemToSelect != null)
             {
-                firstItem.IsSelected = true;
+                itemToSelect.IsSelected = true;
             }
         }
 

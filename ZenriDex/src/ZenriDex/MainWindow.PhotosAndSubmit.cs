@@ -112,31 +112,30 @@ namespace ZenriDex
             BitmapImage? bmp = null;
             try
             {
-                string? lp = pic?.LocalPath;
-                string? ef = pic?.EbayUrl;
+                string? localPath = pic?.LocalPath;
+                string? ebayUrl = pic?.EbayUrl;
 
                 // Prefer local file — it is the user's chosen photo, even if an older
                 // EbayUrl value also exists on the row from the sync process.
-                if (!string.IsNullOrEmpty(lp) && System.IO.File.Exists(lp))
+                if (!string.IsNullOrEmpty(localPath) && System.IO.File.Exists(localPath))
                 {
-                    bmp = await LoadFromLocalFileAsync(lp);
+                    bmp = await LoadFromLocalFileAsync(localPath);
                 }
-                else if (!string.IsNullOrEmpty(ef))
+                else if (!string.IsNullOrEmpty(ebayUrl))
                 {
                     // Thread-safe cache lookup
                     lock (_bitmapCacheLock)
                     {
                         // Cache is keyed by the remote URL only; local files are never cached
                         // here, so a replaced local file is re-read each rebuild.
-                        _bitmapCache.TryGetValue(ef, out bmp);
+                        _bitmapCache.TryGetValue(ebayUrl, out bmp);
                     }
 
                     if (bmp == null)
                     {
                         // Await the full download + decode chain so the HTTP call
                         // and image decode happen sequentially, never concurrently
-                        var decoded = await LoadFromUrlAsync(ef);
-                        bmp = decoded;
+                        bmp = await LoadFromUrlAsync(ebayUrl);
 
                         // Only cache on success — never store a null result
                         if (bmp != null)
@@ -145,7 +144,7 @@ namespace ZenriDex
                             {
                                 // Simple eviction — keep cache under 200 entries
                                 if (_bitmapCache.Count >= 200) _bitmapCache.Clear();
-                                _bitmapCache[ef] = bmp;
+                                _bitmapCache[ebayUrl] = bmp;
                             }
                         }
                     }
@@ -251,7 +250,7 @@ namespace ZenriDex
             catch { return null; }
         }
 
-        // ?? Shared slot factory ??????????????????????????????????????????????
+        // ── Shared slot factory ──────────────────────────────────────────────
         private Border MakePhotoSlot(int index, Calrator.Models.Picture? picture, ListingRow? listing)
         {
             var border = new Border
@@ -751,8 +750,8 @@ namespace ZenriDex
             if (listings.Count == 0) return;
 
             // Skip listings that can no longer be edited (Completed/Ended)
-            var alreadyScheduled = listings.Where(l => !IsEditable(l)).ToList();
-            if (alreadyScheduled.Count > 0)
+            var skipped = listings.Where(l => !IsEditable(l)).ToList();
+            if (skipped.Count > 0)
             {
                 // Only editable listings reach the dialog; the count passed to it is the filtered
                 // count.
@@ -764,7 +763,7 @@ namespace ZenriDex
                     return;
                 }
                 ShowToast("ℹ️",
-                    $"{alreadyScheduled.Count} listing(s) skipped (Completed/Ended) — " +
+                    $"{skipped.Count} listing(s) skipped (Completed/Ended) — " +
                     $"scheduling the remaining {listings.Count}.",
                     "#1E40AF", "#EFF6FF", "#DBEAFE", autoDismiss: true);
             }

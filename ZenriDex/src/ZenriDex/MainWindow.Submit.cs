@@ -161,7 +161,7 @@ namespace ZenriDex
                     var result   = await svc.SubmitAsync(new[] { fresh });
 
                     if (result.FailCount > 0)
-                        throw new Exception(result.Failed[0].Item3);
+                        throw new Exception(result.Failed[0].Error);
 
                     // The submit service fills these IDs on the fresh copy. They are copied back
                     // so the grid row shows its live eBay state.

@@ -33,7 +33,7 @@ namespace ZenriDex
         private async void OnSyncFromEbayClick(object sender, RoutedEventArgs e)
         {
             // ── Validate selection ───────────────────────────────────────────
-            var selected = listingGrid.SelectedItems.OfType<ListingRow>().Cast<ListingRow>().ToList();
+            var selected = listingGrid.SelectedItems.OfType<ListingRow>().ToList();
 
             // An empty selection stops here, before the button is disabled or any service is
             // created.
@@ -211,7 +211,7 @@ namespace ZenriDex
             }
             else if (synced > 0)
             {
-                // Partial success leaves the toast visible (autoHide off) and lists at most 10
+                // Partial success leaves the toast visible (autoDismiss off) and lists at most 10
                 // errors in the dialog.
                 ShowToast("⚠️", $"Synced {synced}, failed {failed}. See details.",
                     "#92400E", "#FFFBEB", "#FEF3C7", autoDismiss: false);
@@ -402,11 +402,11 @@ namespace ZenriDex
                     // _lastLoadedCategoryId is cleared so OnCategoryChangedAsync does not treat
                     // the new category as already loaded.
                     _lastLoadedCategoryId = null;
-                    if (long.TryParse(_currentlyEditing.EbayCategoryId, out long testId))
+                    if (long.TryParse(_currentlyEditing.EbayCategoryId, out long categoryId))
                     {
                         // Not awaited. Conditions and specifics load in the background while the
                         // handler returns.
-                        _ = OnCategoryChangedAsync(testId);
+                        _ = OnCategoryChangedAsync(categoryId);
                     }
 
                     _hasEditorChanges = true;
