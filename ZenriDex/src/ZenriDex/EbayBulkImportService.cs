@@ -23,24 +23,31 @@ namespace ZenriDex
     public class EbayBulkImportService
     {
         private const string BASE_URL = "https://api.ebay.com/sell/account/v1";
-        private const int PAGE_SIZE = 200;
+        /// <summary>
+        /// Tuning values; the defaults serve direct callers and EbayImportServiceBuilder sets its own.
+        /// </summary>
+        public int PageSize { get; set; } = 200;
         /// <summary>
         /// Rows read from ImportCheckpoint per Pass 2 round. Each row costs one throttled GetItem
         /// call.
         /// </summary>
-        private const int DESC_BATCH_SIZE = 20;
-        private const int MIN_THROTTLE_MS = 500;
+        public int DescBatchSize { get; set; } = 20;
+        public int MinThrottleMs { get => _currentThrottleMs; set => _currentThrottleMs = value; }
         private const int MAX_THROTTLE_MS = 5000;
         /// <summary>
         /// Total tries per retried call, counting the first one. RetryWithBackoffAsync waits only
         /// between tries, never after the last.
         /// </summary>
-        private const int RETRY_MAX_ATTEMPTS = 3;
+        public int RetryAttempts { get; set; } = 3;
         /// <summary>
         /// Rows per MERGE in the checkpoint and description batches. BatchMarkNeedsDescriptionAsync
         /// binds 4 parameters per row, so 50 rows use 200.
         /// </summary>
-        private const int CHECKPOINT_BATCH_SIZE = 50;
+        public int CheckpointBatchSize { get; set; } = 50;
+        /// <summary>
+        /// When set, RunAllAsync stops after this long, as if cancelled.
+        /// </summary>
+        public TimeSpan? ImportTimeout { get; set; }
 
         /// <summary>
         /// One HttpClient is shared by every instance, so connections are reused instead of being
@@ -62,7 +69,7 @@ namespace ZenriDex
         /// Starts at the minimum spacing. Because _lastApiCall starts at DateTime.MinValue, the
         /// first call never waits.
         /// </summary>
-        private int _currentThrottleMs = MIN_THROTTLE_MS;
+        private int _currentThrottleMs = 500;
         private DateTime _lastApiCall = DateTime.MinValue;
 
         public EbayBulkImportService(string connectionString, EbayAccountContext ctx)
@@ -91,6 +98,9 @@ namespace ZenriDex
         /// </summary>
         public async Task RunAllAsync(CancellationToken ct = default)
         {
+            using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            if (ImportTimeout.HasValue) timeout.CancelAfter(ImportTimeout.Value);
+            ct = timeout.Token;
             try
             {
                 await _trading.LogTradingApiUsageAsync("BEFORE import");
@@ -158,8 +168,8 @@ namespace ZenriDex
                 }
                 catch (Exception ex)
                 {
-                    // After this failure RetryWithBackoffAsync tries up to 3 more times, so one
-                    // page can cost up to 4 calls.
+                    // After this failure RetryWithBackoffAsync tries up to RetryAttempts more times,
+                    // so one page can cost up to RetryAttempts + 1 calls.
                     OnError?.Invoke($"Page {page} failed: {ex.Message}");
                     var retryResult = await RetryWithBackoffAsync(async () =>
                     {
@@ -283,7 +293,7 @@ namespace ZenriDex
         }
 
         /// <summary>
-        /// Drains ImportCheckpoint rows with NeedsDesc=1 in batches of DESC_BATCH_SIZE, oldest
+        /// Drains ImportCheckpoint rows with NeedsDesc=1 in batches of DescBatchSize, oldest
         /// first. Failed items keep NeedsDesc=1 and are picked again in the next batch. Returns the
         /// number of descriptions fetched.
         /// </summary>
@@ -299,7 +309,7 @@ namespace ZenriDex
             {
                 if (ct.IsCancellationRequested) break;
 
-                var batch = await GetPendingDescriptionBatchAsync(DESC_BATCH_SIZE);
+                var batch = await GetPendingDescriptionBatchAsync(DescBatchSize);
                 if (batch.Count == 0) break;
 
                 // Lets the check after the loop tell whether this round saved anything.
@@ -484,7 +494,7 @@ namespace ZenriDex
         }
 
         /// <summary>
-        /// Runs apiCall up to RETRY_MAX_ATTEMPTS times and reports the result as a tuple. Failures
+        /// Runs apiCall up to RetryAttempts times and reports the result as a tuple. Failures
         /// come back as Success=false with the last exception, while cancellation during a delay
         /// throws.
         /// </summary>
@@ -492,19 +502,19 @@ namespace ZenriDex
             Func<Task<string>> apiCall, string callName, CancellationToken ct)
         {
             Exception lastException = null;
-            for (int attempt = 1; attempt <= RETRY_MAX_ATTEMPTS; attempt++)
+            for (int attempt = 1; attempt <= RetryAttempts; attempt++)
             {
                 try
                 {
-                    OnStatusUpdate?.Invoke($"{callName} — retry attempt {attempt} of {RETRY_MAX_ATTEMPTS}...");
+                    OnStatusUpdate?.Invoke($"{callName} — retry attempt {attempt} of {RetryAttempts}...");
                     var result = await apiCall();
                     return (true, result, null);
                 }
                 catch (Exception ex)
                 {
                     lastException = ex;
-                    OnError?.Invoke($"{callName} — retry attempt {attempt} of {RETRY_MAX_ATTEMPTS} failed: {ex.Message}");
-                    if (attempt >= RETRY_MAX_ATTEMPTS)
+                    OnError?.Invoke($"{callName} — retry attempt {attempt} of {RetryAttempts} failed: {ex.Message}");
+                    if (attempt >= RetryAttempts)
                         break;
                     // Backoff is 2^attempt seconds plus up to 1 s of jitter. After attempt 1 the
                     // wait is 2000–2999 ms, and after attempt 2 it is 4000–4999 ms.
@@ -512,7 +522,7 @@ namespace ZenriDex
                     await Task.Delay(delayMs, ct);
                 }
             }
-            OnError?.Invoke($"{callName} — giving up after {RETRY_MAX_ATTEMPTS} attempts. Last error: {lastException?.Message}");
+            OnError?.Invoke($"{callName} — giving up after {RetryAttempts} attempts. Last error: {lastException?.Message}");
             return (false, null, lastException);
         }
 
@@ -960,7 +970,7 @@ namespace ZenriDex
             return $@"<?xml version=""1.0"" encoding=""utf-8""?>
                 <GetSellerListRequest xmlns=""urn:ebay:apis:eBLBaseComponents"">
                     <RequesterCredentials><eBayAuthToken>{token}</eBayAuthToken></RequesterCredentials>
-                    <Pagination><EntriesPerPage>{PAGE_SIZE}</EntriesPerPage><PageNumber>{page}</PageNumber></Pagination>
+                    <Pagination><EntriesPerPage>{PageSize}</EntriesPerPage><PageNumber>{page}</PageNumber></Pagination>
                     <DetailLevel>ItemReturnDescription</DetailLevel>
                     <IncludeWatchCount>true</IncludeWatchCount>
                     <EndTimeFrom>{endTimeFrom:O}</EndTimeFrom>
@@ -1054,7 +1064,7 @@ namespace ZenriDex
         }
 
         /// <summary>
-        /// Sets Description by ListingID in chunks of CHECKPOINT_BATCH_SIZE. Ids with no matching
+        /// Sets Description by ListingID in chunks of CheckpointBatchSize. Ids with no matching
         /// row are ignored.
         /// </summary>
         private async Task BatchSaveDescriptionsAsync(List<(long ListingId, string Description)> items)
@@ -1063,7 +1073,7 @@ namespace ZenriDex
 
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            const int batchSize = CHECKPOINT_BATCH_SIZE;
+            int batchSize = CheckpointBatchSize;
             for (int i = 0; i < items.Count; i += batchSize)
             {
                 var chunk = items.Skip(i).Take(batchSize).ToList();
@@ -1110,7 +1120,7 @@ namespace ZenriDex
 
             using var conn = new SqlConnection(_connectionString);
             await conn.OpenAsync();
-            int batchSize = CHECKPOINT_BATCH_SIZE;
+            int batchSize = CheckpointBatchSize;
             for (int i = 0; i < items.Count; i += batchSize)
             {
                 var chunk = items.Skip(i).Take(batchSize).ToList();

@@ -102,7 +102,7 @@ namespace Calrator.Services
             // Validate database connection
             try
             {
-                var connectionString = builder.ToString().Split('=')[1];
+                var connectionString = builder.ConnectionString;
                 // The connection is opened only as a probe and is closed and disposed when the
                 // using block ends, whether or not the open succeeds.
                 using (var connection = new System.Data.SqlClient.SqlConnection(connectionString))

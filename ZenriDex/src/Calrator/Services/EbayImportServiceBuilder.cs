@@ -34,6 +34,8 @@ namespace Calrator.Services
 
         public static EbayImportServiceBuilder Create() => new EbayImportServiceBuilder();
 
+        internal string ConnectionString => _connectionString;
+
         /// <summary>
         /// Configures the service to use a connection string from app.config.
         /// </summary>
@@ -285,7 +287,15 @@ namespace Calrator.Services
             // before any service exists.
             Validate();
 
-            var service = new EbayBulkImportService(_connectionString, _accountContext);
+            var service = new EbayBulkImportService(_connectionString, _accountContext)
+            {
+                PageSize = _pageSize,
+                DescBatchSize = _descBatchSize,
+                MinThrottleMs = _minThrottleMs,
+                RetryAttempts = _retryAttempts,
+                CheckpointBatchSize = _checkpointBatchSize,
+                ImportTimeout = _importTimeout
+            };
 
             // Handlers are added with +=, so building twice from one builder puts them on two
             // separate services.
@@ -294,8 +304,7 @@ namespace Calrator.Services
             if (_onStatusUpdate != null) service.OnStatusUpdate += _onStatusUpdate;
             if (_onApiQuotaUpdate != null) service.OnApiQuotaUpdate += _onApiQuotaUpdate;
 
-            // The tuning settings (page size, throttling, retries, checkpoint size,
-            // timeout) are captured here but not passed to the service.
+            // The service has no upper throttle bound, so _maxThrottleMs is not passed on.
 
             return service;
         }
