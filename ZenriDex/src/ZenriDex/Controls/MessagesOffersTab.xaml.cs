@@ -86,6 +86,9 @@ namespace ZenriDex.Controls
         private bool _suppressAccountChange;
         private bool _messageScopeWarningShown;
         private int _searchRevision;
+        private int _refreshRevision;
+        private bool _archivedLoaded;
+        private bool _deletedLoaded;
         private readonly HashSet<string> _resolvedOfferIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, DateTime> _localReplyTimes = new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
         private readonly HashSet<string> _openedUnreadConversationIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -158,6 +161,9 @@ namespace ZenriDex.Controls
             if (_ctx == null || _messageService == null || _tradingService == null) return;
 
             _initializing = true;
+            // A refresh started later (Refresh, or another account) takes over: this one then
+            // stops at its next await and leaves the lists, the flag and the text to it.
+            int revision = ++_refreshRevision;
             // Clears the search index and the kept-open Unread ids, because the refreshed
             // conversation objects replace the old ones and their previews may have changed.
             _conversationSearchText.Clear();
@@ -175,11 +181,13 @@ namespace ZenriDex.Controls
                     // Member and eBay folders load in parallel. If either call throws, both lists
                     // are cleared in the catch, so the counts never mix old and new data.
                     await Task.WhenAll(memberTask, ebayTask);
+                    if (revision != _refreshRevision) return;
                     _memberConversations = memberTask.Result;
                     _ebayConversations = ebayTask.Result;
                 }
                 catch (EbayMessageApiException ex)
                 {
+                    if (revision != _refreshRevision) return;
                     messageError = ex.Message;
                     _memberConversations.Clear();
                     _ebayConversations.Clear();
@@ -202,6 +210,7 @@ namespace ZenriDex.Controls
                 try
                 {
                     List<EbayBestOffer> offers = await _tradingService.GetActiveBestOffersAsync(2000);
+                    if (revision != _refreshRevision) return;
                     // Offers already answered in this session are filtered out, since eBay may
                     // still return them as active for a while. Offers without an id cannot be
                     // matched and are always kept.
@@ -211,6 +220,7 @@ namespace ZenriDex.Controls
                 }
                 catch (Exception ex)
                 {
+                    if (revision != _refreshRevision) return;
                     _offers.Clear();
                     ShowToast("Offers could not be loaded: " + ShortError(ex.Message), true);
                 }
@@ -219,8 +229,11 @@ namespace ZenriDex.Controls
             }
             finally
             {
-                loadingText.Text = "";
-                _initializing = false;
+                if (revision == _refreshRevision)
+                {
+                    loadingText.Text = "";
+                    _initializing = false;
+                }
             }
             ApplyFilter();
         }
@@ -238,6 +251,7 @@ namespace ZenriDex.Controls
                 _archivedConversations = memberTask.Result
                     .Concat(ebayTask.Result)
                     .ToList();
+                _archivedLoaded = true;
                 await LoadItemTitlesAsync();
             }
             catch (Exception ex)
@@ -263,6 +277,7 @@ namespace ZenriDex.Controls
                     .Concat(ebayTask.Result)
                     .Where(c => c.SortDateUtc == DateTime.MinValue || c.SortDateUtc >= cutoff)
                     .ToList();
+                _deletedLoaded = true;
                 await LoadItemTitlesAsync();
                 UpdateCounts();
             }
@@ -370,6 +385,7 @@ namespace ZenriDex.Controls
             _ebayConversations.Clear();
             _archivedConversations.Clear();
             _deletedConversations.Clear();
+            _archivedLoaded = _deletedLoaded = false;
             _offers.Clear();
             // The resolved-offer ids belong to the previous account and must not hide the new
             // account's offers.
@@ -431,12 +447,11 @@ namespace ZenriDex.Controls
                 _openedUnreadConversationIds.Clear();
             }
             _filter = newFilter;
-            // Archived and Deleted are fetched lazily, only the first time and only while the
-            // cached list is empty. An empty folder on eBay is therefore fetched again every time
-            // it is opened.
-            if (_filter == "archived" && _archivedConversations.Count == 0)
+            // Archived and Deleted are fetched lazily, the first time each is opened for the
+            // account (again after a failed fetch), even when a conversation was moved there.
+            if (_filter == "archived" && !_archivedLoaded)
                 await LoadArchivedAsync();
-            else if (_filter == "deleted" && _deletedConversations.Count == 0)
+            else if (_filter == "deleted" && !_deletedLoaded)
                 await LoadDeletedAsync();
             ApplyFilter();
         }
@@ -503,13 +518,15 @@ namespace ZenriDex.Controls
                     List<EbayConversationMessage> messages = await _messageService.GetConversationAsync(
                         row.Conversation.ConversationId, row.Conversation.ConversationType, 250);
                     CacheConversationSearchText(row.Conversation, messages);
-                    threadList.ItemsSource = messages
-                        .OrderBy(m => m.CreatedDateUtc)
-                        .Select(m => new ThreadRow(m, CurrentEbayUserId))
-                        .ToList();
+                    // A fetch that ends after another row was selected leaves that row's thread.
+                    if (rowList.SelectedItem == row)
+                        threadList.ItemsSource = messages
+                            .OrderBy(m => m.CreatedDateUtc)
+                            .Select(m => new ThreadRow(m, CurrentEbayUserId))
+                            .ToList();
                     ScrollThreadToEnd();
                 }
-                catch (EbayMessageApiException ex) when (IsStaleConversationError(ex))
+                catch (EbayMessageApiException ex) when (IsStaleConversationError(ex) && rowList.SelectedItem == row)
                 {
                     // eBay sometimes removes stale conversations from the per-conversation
                     // endpoint while the broader list still returns a recent preview.
@@ -523,6 +540,10 @@ namespace ZenriDex.Controls
                         ? "eBay no longer exposes the full thread for this conversation. The latest message is shown below."
                         : "eBay returned this conversation in the list, but its full thread is no longer available.";
                     threadNoticeBorder.Visibility = WpfVisibility.Visible;
+                }
+                catch (EbayMessageApiException ex) when (IsStaleConversationError(ex))
+                {
+                    // Another row is selected by now, so its pane stays as it is.
                 }
                 catch (Exception ex)
                 {
@@ -545,9 +566,14 @@ namespace ZenriDex.Controls
                     {
                         // Stale conversations are still marked read locally below.
                     }
+                    catch (Exception ex)
+                    {
+                        ShowToast("Could not mark read: " + ShortError(ex.Message), true);
+                        return;
+                    }
                     // The local read state is updated even when the server call hit a
                     // stale-conversation error, so the row and counts stop showing it as unread.
-                    // Other errors propagate out of this async void handler.
+                    // Other errors leave it unread.
                     row.Conversation.UnreadCount = 0;
                     row.MarkRead();
                     UpdateCounts();
@@ -850,7 +876,7 @@ namespace ZenriDex.Controls
             var priceBox = new WpfTextBox
             {
                 Height = 28,
-                Text = offer.OfferPrice.ToString("0.00", CultureInfo.InvariantCulture),
+                Text = offer.OfferPrice.ToString("0.00", CultureInfo.CurrentCulture),
                 Padding = new WpfThickness(6, 3, 6, 3)
             };
             WpfGrid.SetRow(priceBox, 1);
@@ -875,9 +901,9 @@ namespace ZenriDex.Controls
             win.Content = grid;
 
             if (win.ShowDialog() != true) return null;
-            // The current culture is tried first, so a local format like "12,50" parses. The
-            // invariant culture is the fallback for the prefilled "0.00" text. Zero and negative
-            // amounts count as cancel, with no error toast.
+            // The current culture is tried first, so a local format like "12,50" and the
+            // prefilled amount parse. The invariant culture is the fallback for "0.00" text.
+            // Zero and negative amounts count as cancel, with no error toast.
             if (decimal.TryParse(priceBox.Text, NumberStyles.Currency, CultureInfo.CurrentCulture, out decimal price)
                 || decimal.TryParse(priceBox.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out price))
             {
