@@ -383,6 +383,10 @@ namespace Calrator.Services
             // caller cannot change only one of them.
             foreach (var (sku, price, qty) in updates)
             {
+                // eBay applies a price only to an offer named by its id, so the SKU's offer is
+                // looked up first (the first one, as GetInventoryItemAsync reads it).
+                var offersJson = JObject.Parse(await SendAsync(HttpMethod.Get, $"{BaseUrl}/offer?sku={Uri.EscapeDataString(sku)}", null));
+                string offerId = (offersJson["offers"] as JArray)?.FirstOrDefault()?["offerId"]?.Value<string>();
                 requests.Add(new
                 {
                     sku = sku,
@@ -402,7 +406,7 @@ namespace Calrator.Services
                     },
                     offers = new[]
                     {
-                        new { price = new { value = price.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" } }
+                        new { offerId = offerId, price = new { value = price.ToString("F2", CultureInfo.InvariantCulture), currency = "USD" } }
                     }
                 });
             }
