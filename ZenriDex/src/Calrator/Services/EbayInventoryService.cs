@@ -384,9 +384,8 @@ namespace Calrator.Services
             foreach (var (sku, price, qty) in updates)
             {
                 // eBay applies a price only to an offer named by its id, so the SKU's offer is
-                // looked up first (the first one, as GetInventoryItemAsync reads it).
-                var offersJson = JObject.Parse(await SendAsync(HttpMethod.Get, $"{BaseUrl}/offer?sku={Uri.EscapeDataString(sku)}", null));
-                string offerId = (offersJson["offers"] as JArray)?.FirstOrDefault()?["offerId"]?.Value<string>();
+                // looked up first.
+                string offerId = (await GetFirstOfferAsync(sku))?["offerId"]?.Value<string>();
                 requests.Add(new
                 {
                     sku = sku,
@@ -530,10 +529,7 @@ namespace Calrator.Services
                 // Also fetch the offer for this SKU to get listing type and format
                 try
                 {
-                    var offersResponse = await SendAsync(HttpMethod.Get, $"{BaseUrl}/offer?sku={Uri.EscapeDataString(sku)}", null);
-                    var offersJson = JObject.Parse(offersResponse);
-                    // Only the first offer for the SKU is used for status and format.
-                    var firstOffer = (offersJson["offers"] as JArray)?.FirstOrDefault();
+                    var firstOffer = await GetFirstOfferAsync(sku);
                     var offerStatus = firstOffer?["status"]?.Value<string>();
                     offerFormat = firstOffer?["format"]?.Value<string>();
                     DebugLog($"GetInventoryItemAsync: SKU='{sku}' offerStatus='{offerStatus ?? "(none)"}' offerFormat='{offerFormat ?? "(none)"}'");
@@ -556,6 +552,16 @@ namespace Calrator.Services
             {
                 return null;
             }
+        }
+
+        /// <summary>
+        /// The SKU's first offer, or null when it has none. Only the first is read, for its id,
+        /// status and format.
+        /// </summary>
+        private async Task<JToken> GetFirstOfferAsync(string sku)
+        {
+            var offersJson = JObject.Parse(await SendAsync(HttpMethod.Get, $"{BaseUrl}/offer?sku={Uri.EscapeDataString(sku)}", null));
+            return (offersJson["offers"] as JArray)?.FirstOrDefault();
         }
 
         // =====================================================
